@@ -14,6 +14,8 @@ namespace Winstaller.Core.Steps
     public class InstallStep : StepBase
     {
         public StepConfig? Config { get; set; }
+        /// <summary>0-based position in the pipeline.</summary>
+        public int StepIndex { get; set; }
         public Task InstallAsync(IProgress<InstallationProgress> progress, CancellationToken cancellationToken) { throw new NotImplementedException(); }
     }
 }
