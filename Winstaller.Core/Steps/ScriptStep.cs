@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using Winstaller.Core.Configuration;
 using Winstaller.Sdk;
 using Winstaller.Sdk.Steps;
@@ -8,9 +10,35 @@ namespace Winstaller.Core.Steps
     /// <summary>Runs an IScript at its place in the pipeline, then moves on.</summary>
     public class ScriptStep : StepBase
     {
-        public ScriptStep(IScript script, StepConfig? config) { throw new NotImplementedException(); }
-        public IScript Script { get; } = null!;
+        public ScriptStep(IScript script, StepConfig? config)
+        {
+            Script = script;
+            Config = config;
+        }
+
+        public IScript Script { get; }
         public StepConfig? Config { get; }
-        public override void Start(object? parameter) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// Runs the script off the caller's thread; raises Next when it ends, Canceled when it fails.
+        /// </summary>
+        public override void Start(object? parameter)
+        {
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    await Script.RunAsync(Context, CancellationToken.None);
+                }
+                catch (Exception ex)
+                {
+                    Context.GetService<ILogger>()?.LogException(ex, $"Script '{Config?.Name ?? Script.GetType().Name}' failed.");
+                    RaiseCanceled();
+                    return;
+                }
+
+                RaiseNext();
+            });
+        }
     }
 }
