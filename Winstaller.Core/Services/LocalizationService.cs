@@ -3,8 +3,12 @@ using Winstaller.Core.Interfaces;
 
 namespace Winstaller.Core.Services
 {
+    /// <summary>ILocalizationService over LocalizationManager.</summary>
     public class LocalizationService : ILocalizationService
     {
-        public string GetString(string key, params object[] args) { throw new NotImplementedException(); }
+        public string GetString(string key, params object[] args)
+        {
+            return LocalizationManager.GetString(key, args);
+        }
     }
 }
