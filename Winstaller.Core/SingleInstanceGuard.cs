@@ -17,6 +17,7 @@ namespace Winstaller.Core
     {
         private readonly string _lockPath;
         private readonly int _pid = Process.GetCurrentProcess().Id;
+        private bool _owned;
 
         public SingleInstanceGuard(string productCode)
         {
@@ -36,14 +37,15 @@ namespace Winstaller.Core
                 }
                 IsUniqueInstance = TryCreate();
             }
+            _owned = IsUniqueInstance;
         }
 
-        public bool IsUniqueInstance { get; private set; }
+        public bool IsUniqueInstance { get; }
 
         public void Dispose()
         {
-            if (!IsUniqueInstance) return;
-            IsUniqueInstance = false;
+            if (!_owned) return;
+            _owned = false;
             try
             {
                 if (ReadOwner() == _pid) File.Delete(_lockPath);
