@@ -1,0 +1,3 @@
+@echo off
+echo Hello!
+type "%~dp0data\greeting.txt"
