@@ -9,6 +9,15 @@ namespace Winstaller.Base.Steps
         private readonly Winstaller.Core.Steps.AutoUpdateInstallStep _step;
         private readonly System.Threading.CancellationTokenSource _cts;
 
+        public AutoUpdateInstallStepView(Winstaller.Core.Steps.AutoUpdateInstallStep step)
+        {
+            InitializeComponent();
+            _step = step;
+            _cts = new System.Threading.CancellationTokenSource();
+            Step = step;
+            Loaded += AutoUpdateInstallStepView_Loaded;
+        }
+
         /// <summary>
         /// The token is cancelled before launching, so status updates still queued stop changing
         /// the text. The window then shuts down with code 0.

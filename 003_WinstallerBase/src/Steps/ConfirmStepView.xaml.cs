@@ -7,6 +7,14 @@ namespace Winstaller.Base.Steps
     {
         private readonly Winstaller.Core.Steps.ConfirmUninstallStep _step;
 
+        public ConfirmStepView(Winstaller.Core.Steps.ConfirmUninstallStep step)
+        {
+            InitializeComponent();
+            _step = step;
+            Step = step;
+            Loaded += ConfirmStepView_Loaded;
+        }
+
         private void ConfirmStepView_Loaded(object sender, RoutedEventArgs e)
         {
             // The window title and the header both use the same template formatted with the app

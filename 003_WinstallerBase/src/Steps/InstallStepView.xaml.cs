@@ -24,6 +24,13 @@ namespace Winstaller.Base.Steps
         private bool _isCopying;
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
+        public InstallStepView(InstallStep step)
+        {
+            InitializeComponent();
+            _step = step;
+            Step = step;
+        }
+
         private void InstallStepView_Loaded(object sender, RoutedEventArgs e)
         {
             DetailsLabel.Content = LocalizationManager.GetString("InstallStep_DetailsLabel");

@@ -13,6 +13,7 @@ using Winstaller.Core.Steps;
 using Winstaller.Sdk;
 using Winstaller.Sdk.Services;
 using DataFormats = System.Windows.DataFormats;
+using DialogResult = System.Windows.Forms.DialogResult;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using TextAlignment = System.Windows.TextAlignment;
 using VerticalAlignment = System.Windows.VerticalAlignment;
@@ -31,6 +32,14 @@ namespace Winstaller.Base.Steps
         private bool _isInitialized;
 
         private InstallSizeResult? _cachedSizeResult;
+
+        public InstallTypeStepView(InstallTypeStep step)
+        {
+            InitializeComponent();
+            _step = step;
+            Step = step;
+            Loaded += InstallTypeStepView_Loaded;
+        }
 
         private void InstallTypeStepView_Loaded(object sender, RoutedEventArgs e)
         {

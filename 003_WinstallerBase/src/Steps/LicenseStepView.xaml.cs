@@ -13,6 +13,14 @@ namespace Winstaller.Base.Steps
         private readonly LicenseStep _step;
         private bool _isInitialized;
 
+        public LicenseStepView(LicenseStep step)
+        {
+            InitializeComponent();
+            _step = step;
+            Step = step;
+            Loaded += LicenseStepView_Loaded;
+        }
+
         /// <summary>
         /// Text, licence and saved state load once. The buttons are reset on every load.
         /// </summary>

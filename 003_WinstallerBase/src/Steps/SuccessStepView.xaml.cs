@@ -15,6 +15,14 @@ public partial class SuccessStepView : StepViewBase
 {
     private readonly SuccessStep _step;
 
+    public SuccessStepView(SuccessStep step)
+    {
+        InitializeComponent();
+        _step = step;
+        Step = step;
+        Loaded += SuccessStepView_Loaded;
+    }
+
     /// <summary>
     /// On uninstall, the Content text is shown in place of the default message and launching is
     /// never offered. Otherwise the launch checkbox also depends on LaunchPath.

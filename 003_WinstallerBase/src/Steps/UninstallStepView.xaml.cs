@@ -28,6 +28,15 @@ public partial class UninstallStepView : StepViewBase
     private bool _isUninstalling;
     private readonly CancellationTokenSource _cts;
 
+    public UninstallStepView(UninstallStep step)
+    {
+        InitializeComponent();
+        _step = step;
+        _cts = new CancellationTokenSource();
+        Step = step;
+        Loaded += UninstallStepView_Loaded;
+    }
+
     /// <summary>
     /// Sets up the screen, then runs the uninstall on a worker thread. It repeats until the
     /// uninstall succeeds or the user declines a retry.

@@ -23,6 +23,15 @@ public partial class UpdateInstallerStepView : StepViewBase
     private readonly UpdateInstallerStep _step;
     private readonly CancellationTokenSource _cts;
 
+    public UpdateInstallerStepView(UpdateInstallerStep step)
+    {
+        InitializeComponent();
+        _step = step;
+        _cts = new CancellationTokenSource();
+        Step = step;
+        Loaded += UpdateInstallerStepView_Loaded;
+    }
+
     /// <summary>
     /// Runs the installer update on a worker thread and repeats it while the user chooses retry. On
     /// success it starts the updated app and exits with code 0. On final failure it rolls back and
