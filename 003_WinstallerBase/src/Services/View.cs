@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows;
 using Winstaller.Sdk;
 
@@ -88,7 +87,7 @@ namespace Winstaller.Base.Services
                                               string.Equals(t.Name, typeName, StringComparison.OrdinalIgnoreCase)));
                     if (viewType != null) return viewType;
                 }
-                catch (ReflectionTypeLoadException)
+                catch
                 {
                     // An assembly whose types fail to load is skipped.
                 }
