@@ -599,6 +599,7 @@ namespace Winstaller.Base
 
                 string resolvedInstallationPath = pathResolver.Resolve(installationPath);
                 pathResolver.SetVariable("installation", resolvedInstallationPath);
+                context.InstallationPath = resolvedInstallationPath;
 
                 if (!string.IsNullOrEmpty(context.IconPath))
                 {

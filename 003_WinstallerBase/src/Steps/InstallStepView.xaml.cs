@@ -193,6 +193,7 @@ namespace Winstaller.Base.Steps
         private void OnError(Exception ex)
         {
             IsPerformingCriticalWork = false;
+            _isCopying = false;
             string msg = GetFriendlyErrorMessage(ex);
             
             StatusTextBlock.Text = msg;
