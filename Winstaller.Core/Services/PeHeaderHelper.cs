@@ -17,6 +17,7 @@ namespace Winstaller.Core.Services
             secDirRva = 0;
             size = 0;
 
+            // Not disposed: that would close the caller's stream.
             var reader = new BinaryReader(fs);
             if (fs.Length < 0x40)
             {
