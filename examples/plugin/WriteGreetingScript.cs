@@ -6,7 +6,7 @@ using Winstaller.Sdk;
 namespace GreetingPlugin
 {
     /// <summary>
-    /// A plugin script: writes greeting.txt with the name from the greeting step into the
+    /// A plugin script: writes greeting-note.txt with the name from the greeting step into the
     /// installation folder.
     /// </summary>
     [Step("write-greeting")]
@@ -16,7 +16,7 @@ namespace GreetingPlugin
         {
             context.Data.TryGetValue(GreetingStep.NameKey, out var name);
             Directory.CreateDirectory(context.InstallationPath);
-            File.WriteAllText(Path.Combine(context.InstallationPath, "greeting.txt"), $"Hello, {name ?? GreetingStep.DefaultName}!\n");
+            File.WriteAllText(Path.Combine(context.InstallationPath, "greeting-note.txt"), $"Hello, {name ?? GreetingStep.DefaultName}!\n");
             return Task.CompletedTask;
         }
     }

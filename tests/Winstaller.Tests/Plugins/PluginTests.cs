@@ -35,9 +35,9 @@ namespace Winstaller.Tests.Plugins
             var run = Run(Directory.GetFiles(outDir, "*.exe").Single(), "", "Ada\n" + new string('\n', 20));
             Assert.True(run.Code == 0, run.Output);
             Assert.Contains("Who is installing?", run.Output);
-            string greeting = Directory.GetFiles(Path.Combine(_dir, "LOCALAPPDATA"), "greeting.txt", SearchOption.AllDirectories).Single();
+            string greeting = Directory.GetFiles(Path.Combine(_dir, "LOCALAPPDATA"), "greeting-note.txt", SearchOption.AllDirectories).Single();
             Assert.Equal("Hello, Ada!", File.ReadAllText(greeting).Trim());
-            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(greeting)!, "hello.txt")));
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(greeting)!, "docs", "readme.txt")));
             string plugins = Path.Combine(_dir, "TMPDIR", "winstaller", "plugins");
             Assert.Empty(Directory.Exists(plugins) ? Directory.GetFiles(plugins, "*", SearchOption.AllDirectories) : new string[0]);
         }
@@ -48,7 +48,7 @@ namespace Winstaller.Tests.Plugins
             File.Copy(PluginDll, Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "cfg")).FullName, "GreetingPlugin.dll"));
             var run = RunConfig("greeting", "install", "write-greeting");
             Assert.True(run.Code == 0, run.Output);
-            string greeting = Directory.GetFiles(Path.Combine(_dir, "LOCALAPPDATA"), "greeting.txt", SearchOption.AllDirectories).Single();
+            string greeting = Directory.GetFiles(Path.Combine(_dir, "LOCALAPPDATA"), "greeting-note.txt", SearchOption.AllDirectories).Single();
             Assert.Equal("Hello, friend!", File.ReadAllText(greeting).Trim());
         }
 
