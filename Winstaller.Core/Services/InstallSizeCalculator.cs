@@ -1,4 +1,3 @@
-using System;
 using Winstaller.Core.Configuration;
 using Winstaller.Core.Interfaces;
 using Winstaller.Sdk;
@@ -13,6 +12,15 @@ namespace Winstaller.Core.Services
 
     public static class InstallSizeCalculator
     {
-        public static InstallSizeResult Calculate(IInstallerContext context, InstallerConfig config, IFileSystem fileSystem, IPathVariableResolver resolver, ILogger logger) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Bytes of the content: embedded items from the payload entries (or the source files in
+        /// a run without payload), external items from beside the installer.
+        /// </summary>
+        public static InstallSizeResult Calculate(IInstallerContext context, InstallerConfig config, IFileSystem fileSystem, IPathVariableResolver resolver, ILogger logger)
+        {
+            if (config == null) return new InstallSizeResult();
+            var copyService = context?.GetService<CopyService>() ?? new CopyService(config, fileSystem, logger, resolver);
+            return copyService.Measure();
+        }
     }
 }

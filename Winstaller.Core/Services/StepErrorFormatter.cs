@@ -1,9 +1,20 @@
 using System;
+using System.Reflection;
 
 namespace Winstaller.Core.Services
 {
+    /// <summary>The message a step view shows for a failed install or uninstall.</summary>
     public static class StepErrorFormatter
     {
-        public static string Format(Exception ex, string localizationKey, string fallbackText) { throw new NotImplementedException(); }
+        public static string Format(Exception ex, string localizationKey, string fallbackText)
+        {
+            while (ex.InnerException != null && (ex is AggregateException || ex is TargetInvocationException))
+            {
+                ex = ex is AggregateException aggregate ? aggregate.Flatten().InnerExceptions[0] : ex.InnerException;
+            }
+
+            string? text = LocalizationManager.GetString(localizationKey, ex.Message);
+            return string.IsNullOrEmpty(text) || text == localizationKey ? fallbackText + " " + ex.Message : text!;
+        }
     }
 }
