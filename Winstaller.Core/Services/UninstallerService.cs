@@ -178,7 +178,7 @@ namespace Winstaller.Core.Services
                 progress?.Report(new InstallationProgress(done * 100 / total, status, log));
             }
 
-            foreach (var file in manifest.Files)
+            void RemoveFile(string file)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 try
@@ -194,10 +194,17 @@ namespace Winstaller.Core.Services
                 Report($"Removing {Path.GetFileName(file)}", $"Removed {file}");
             }
 
+            // The manifest goes last, so a retry after a failure still finds it.
+            bool IsManifest(string file) => string.Equals(Path.GetFileName(file), ManifestFileName, StringComparison.OrdinalIgnoreCase);
+            foreach (var file in manifest.Files.Where(f => !IsManifest(f)))
+            {
+                RemoveFile(file);
+            }
+
             foreach (var shortcut in manifest.Shortcuts)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                _shortcutManager.DeleteShortcut(shortcut);
+                if (_fileSystem.FileExists(shortcut)) _shortcutManager.DeleteShortcut(shortcut);
                 Report($"Removing {Path.GetFileName(shortcut)}", $"Removed shortcut {shortcut}");
             }
 
@@ -214,6 +221,11 @@ namespace Winstaller.Core.Services
                 done++;
             }
 
+            foreach (var file in manifest.Files.Where(IsManifest))
+            {
+                RemoveFile(file);
+            }
+
             string installationPath = Path.GetFullPath(manifest.InstallationPath);
             var folders = manifest.Directories.Select(Path.GetFullPath)
                 .OrderByDescending(d => d.Length)
@@ -225,7 +237,9 @@ namespace Winstaller.Core.Services
                 Report($"Removing {folder}", $"Removed folder {folder}");
             }
 
+            // Scheduled only when nothing but the locked listed files is left in it.
             if (!TryDeleteEmpty(installationPath) && lockedFiles.Count > 0 &&
+                folders.All(f => !f.StartsWith(installationPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !_fileSystem.DirectoryExists(f)) &&
                 _fileSystem.EnumerateFiles(installationPath).All(f => lockedFiles.Contains(Path.GetFullPath(f), StringComparer.OrdinalIgnoreCase)))
             {
                 _fileSystem.ScheduleDirectoryDeletion(installationPath);
