@@ -34,6 +34,11 @@ namespace Winstaller.Core.Services
             var logger = Require<ILogger>(context);
 
             // The path may still be a template (%localappdata%\%appname%) or a chosen folder.
+            if (string.IsNullOrWhiteSpace(context.InstallationPath))
+            {
+                throw new InvalidOperationException("No installation folder was chosen.");
+            }
+
             string path = Path.GetFullPath(CopyService.NormalizeSeparators(resolver.Resolve(context.InstallationPath)));
             context.InstallationPath = path;
             resolver.SetVariable("installation", path);
