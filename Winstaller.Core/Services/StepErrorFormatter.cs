@@ -14,7 +14,13 @@ namespace Winstaller.Core.Services
             }
 
             string? text = LocalizationManager.GetString(localizationKey, ex.Message);
-            return string.IsNullOrEmpty(text) || text == localizationKey ? fallbackText + " " + ex.Message : text!;
+            if (string.IsNullOrEmpty(text) || text == localizationKey)
+            {
+                text = fallbackText;
+            }
+
+            // The reason is what the retry prompt is for, so a text without it gets it appended.
+            return text!.Contains(ex.Message) ? text! : text + " " + ex.Message;
         }
     }
 }
