@@ -47,7 +47,7 @@ namespace Winstaller.Core.Services
             {
                 // Everything is located first, so a missing source fails before anything is written.
                 var files = new List<(string Destination, Func<Stream> Open)>();
-                foreach (var item in _config.Content)
+                foreach (var item in _config.Content ?? new List<ContentItem>())
                 {
                     files.AddRange(sources.Plan(item, installationPath));
                 }
@@ -82,7 +82,7 @@ namespace Winstaller.Core.Services
             var result = new InstallSizeResult();
             using (var sources = new SourceSet(this))
             {
-                foreach (var item in _config.Content)
+                foreach (var item in _config.Content ?? new List<ContentItem>())
                 {
                     try
                     {
