@@ -250,9 +250,9 @@ namespace Winstaller.Core.Services
 
             private string SourcePath(ContentItem item)
             {
-                // external-* items always sit beside the installer; the others, in a run without
-                // payload, in the source folder.
-                string baseDir = IsExternal(item) ? _installerDir : (_sourceDir ??= GetSourceDirectory(_owner.InstallerPath));
+                // external-* items sit beside the installer; in a run without payload every
+                // source, external ones too, sits in the source folder.
+                string baseDir = IsExternal(item) && _payload != null ? _installerDir : (_sourceDir ??= GetSourceDirectory(_owner.InstallerPath));
                 string source = NormalizeSeparators(item.Source);
                 return Path.GetFullPath(Path.IsPathRooted(source) ? source : Path.Combine(baseDir, source));
             }

@@ -14,7 +14,8 @@ namespace Winstaller.Core.Services
     {
         /// <summary>
         /// Bytes of the content: embedded items from the payload entries (or the source files in
-        /// a run without payload), external items from beside the installer.
+        /// a run without payload), external items from beside the installer (the source folder in a
+        /// run without payload).
         /// </summary>
         public static InstallSizeResult Calculate(IInstallerContext context, InstallerConfig config, IFileSystem fileSystem, IPathVariableResolver resolver, ILogger logger)
         {
