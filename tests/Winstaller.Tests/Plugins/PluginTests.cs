@@ -46,7 +46,7 @@ namespace Winstaller.Tests.Plugins
         public void ConfigRunLoadsPluginFromBesideTheConfig()
         {
             File.Copy(PluginDll, Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "cfg")).FullName, "GreetingPlugin.dll"));
-            var run = RunConfig("greeting", "install", "write-greeting");
+            var run = RunConfig("-silent", "greeting", "install", "write-greeting");
             Assert.True(run.Code == 0, run.Output);
             string greeting = Directory.GetFiles(Path.Combine(_dir, "LOCALAPPDATA"), "greeting-note.txt", SearchOption.AllDirectories).Single();
             Assert.Equal("Hello, friend!", File.ReadAllText(greeting).Trim());
@@ -56,7 +56,7 @@ namespace Winstaller.Tests.Plugins
         public void UnknownStepNameEndsWithMessageAndExitOne()
         {
             Directory.CreateDirectory(Path.Combine(_dir, "cfg"));
-            var run = RunConfig("greeting", "no-such-step");
+            var run = RunConfig("", "no-such-step");
             Assert.Equal(1, run.Code);
             Assert.Contains("no-such-step", run.Output);
         }
@@ -128,12 +128,12 @@ namespace Winstaller.Tests.Plugins
             Assert.Equal(fail, log.Lines.Any(l => l.Contains("script failed")));
         }
 
-        private (int Code, string Output) RunConfig(params string[] steps)
+        private (int Code, string Output) RunConfig(string args, params string[] steps)
         {
             string config = Path.Combine(_dir, "cfg", "config.json");
             File.WriteAllText(config, "{ \"name\": \"Plugin Run\", \"version\": \"1.0.0\", \"productCode\": \"plugin-run\", \"target\": \"console\", "
                 + "\"plugins\": [\"GreetingPlugin.dll\"], \"steps\": [" + string.Join(",", steps.Select(s => $"{{\"name\":\"{s}\"}}")) + "] }");
-            return Run(Path.Combine(Root, "bin", "winstaller-base-console.exe"), $"\"-config={config}\" -silent");
+            return Run(Path.Combine(Root, "bin", "winstaller-base-console.exe"), $"\"-config={config}\" {args}");
         }
 
         private (int Code, string Output) Run(string exe, string args, string input = "")
