@@ -14,6 +14,7 @@ namespace Winstaller.Core.Steps
     public class ConfirmUninstallStep : StepBase
     {
         public StepConfig? Config { get; set; }
-        public string? Message { get { throw new NotImplementedException(); } }
+        /// <summary>The "message" property of the step, or null for the default text.</summary>
+        public string? Message => Config != null && Config.Properties.TryGetValue("message", out var value) ? value?.ToString() : null;
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Interfaces;
 using Winstaller.Sdk;
 using Winstaller.Sdk.Steps;
 
@@ -16,6 +17,15 @@ namespace Winstaller.Core.Steps
         public StepConfig? Config { get; set; }
         /// <summary>0-based position in the pipeline.</summary>
         public int StepIndex { get; set; }
-        public Task InstallAsync(IProgress<InstallationProgress> progress, CancellationToken cancellationToken) { throw new NotImplementedException(); }
+        /// <summary>Runs the install work, in an elevated copy of the installer when the run needs one.</summary>
+        public Task InstallAsync(IProgress<InstallationProgress> progress, CancellationToken cancellationToken)
+        {
+            if (ElevationWorker.ShouldElevate(Context))
+            {
+                return ElevationWorker.RunStepElevatedAsync(StepIndex, Context, progress, cancellationToken);
+            }
+
+            return Context.GetService<IInstallStep>()!.ExecuteAsync(Context, progress, cancellationToken);
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Interfaces;
 using Winstaller.Sdk;
 using Winstaller.Sdk.Steps;
 
@@ -14,7 +15,14 @@ namespace Winstaller.Core.Steps
     public class LicenseStep : StepBase
     {
         public StepConfig? Config { get; set; }
-        public Stream? GetLicenseStream() { throw new NotImplementedException(); }
-        public bool IsRtfFormat() { throw new NotImplementedException(); }
+        public Stream? GetLicenseStream()
+        {
+            return Context.GetService<ILicenseStep>()?.GetLicenseStream(Context, Config?.Properties);
+        }
+
+        public bool IsRtfFormat()
+        {
+            return Context.GetService<ILicenseStep>()?.IsRtfFormat(Context, Config?.Properties) ?? false;
+        }
     }
 }

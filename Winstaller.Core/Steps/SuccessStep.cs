@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Interfaces;
 using Winstaller.Sdk;
 using Winstaller.Sdk.Steps;
 
@@ -15,9 +16,50 @@ namespace Winstaller.Core.Steps
     {
         public StepConfig? Config { get; set; }
         /// <summary>A localization key or literal text shown in place of the default message.</summary>
-        public string? Content { get { throw new NotImplementedException(); } }
+        public string? Content => GetProperty("content");
+
         /// <summary>The resolved program the finish page offers to start, or null.</summary>
-        public string? LaunchPath { get { throw new NotImplementedException(); } }
-        public void LaunchApplication() { throw new NotImplementedException(); }
+        public string? LaunchPath
+        {
+            get
+            {
+                var launch = GetProperty("launch");
+                if (string.IsNullOrEmpty(launch))
+                {
+                    return null;
+                }
+
+                var resolver = Context.GetService<IPathVariableResolver>();
+                string path = resolver?.Resolve(launch!) ?? launch!;
+                if (!Path.IsPathRooted(path))
+                {
+                    string root = resolver?.Resolve(Context.InstallationPath) ?? Context.InstallationPath;
+                    path = Path.Combine(root, path);
+                }
+
+                return path;
+            }
+        }
+
+        public void LaunchApplication()
+        {
+            var path = LaunchPath;
+            if (path == null)
+            {
+                return;
+            }
+
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = path,
+                UseShellExecute = true,
+                WorkingDirectory = Path.GetDirectoryName(path) ?? string.Empty
+            });
+        }
+
+        private string? GetProperty(string name)
+        {
+            return Config != null && Config.Properties.TryGetValue(name, out var value) ? value?.ToString() : null;
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Interfaces;
 using Winstaller.Sdk;
 using Winstaller.Sdk.Steps;
 
@@ -17,6 +18,15 @@ namespace Winstaller.Core.Steps
         /// <summary>1-based position of this step in the pipeline, and the pipeline's length.</summary>
         public int CurrentStep { get; set; }
         public int TotalSteps { get; set; }
-        public Task ExecuteAsync(IInstallerContext context, IProgress<InstallationProgress> progress, CancellationToken cancellationToken) { throw new NotImplementedException(); }
+        /// <summary>Runs the removal, in an elevated copy of the uninstaller when the run needs one.</summary>
+        public Task ExecuteAsync(IInstallerContext context, IProgress<InstallationProgress> progress, CancellationToken cancellationToken)
+        {
+            if (ElevationWorker.ShouldElevate(context))
+            {
+                return ElevationWorker.RunStepElevatedAsync(CurrentStep - 1, context, progress, cancellationToken);
+            }
+
+            return context.GetService<IUninstallStep>()!.ExecuteAsync(context, progress, cancellationToken);
+        }
     }
 }
