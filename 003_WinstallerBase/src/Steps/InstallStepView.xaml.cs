@@ -24,6 +24,13 @@ namespace Winstaller.Base.Steps
         private bool _isCopying;
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
+        public InstallStepView(InstallStep step)
+        {
+            InitializeComponent();
+            _step = step;
+            Step = step;
+        }
+
         private void InstallStepView_Loaded(object sender, RoutedEventArgs e)
         {
             DetailsLabel.Content = LocalizationManager.GetString("InstallStep_DetailsLabel");
@@ -186,6 +193,7 @@ namespace Winstaller.Base.Steps
         private void OnError(Exception ex)
         {
             IsPerformingCriticalWork = false;
+            _isCopying = false;
             string msg = GetFriendlyErrorMessage(ex);
             
             StatusTextBlock.Text = msg;
