@@ -348,6 +348,7 @@ namespace Winstaller.Base.ConsoleApp
 
             string resolvedInstallationPath = pathResolver.Resolve(installationPath);
             pathResolver.SetVariable("installation", resolvedInstallationPath);
+            context.InstallationPath = resolvedInstallationPath;
 
             if (!string.IsNullOrEmpty(context.IconPath))
             {

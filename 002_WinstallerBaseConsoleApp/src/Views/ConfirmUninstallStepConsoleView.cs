@@ -16,8 +16,10 @@ namespace Winstaller.Base.ConsoleApp
             if (!ctx.IsSilent)
             {
                 context.WriteLine();
-                context.WriteLine(LocalizationManager.GetString("ConfirmStep_Title", ctx.AppName), ConsoleColor.Cyan);
-                confirmed = context.PromptYesNo(step.Message ?? LocalizationManager.GetString("ConfirmStep_MessageDefault", ctx.AppName), true);
+                string title = LocalizationManager.GetString("ConfirmStep_Title", ctx.AppName);
+                context.WriteLine(title, ConsoleColor.Cyan);
+                context.WriteLine(step.Message ?? LocalizationManager.GetString("ConfirmStep_MessageDefault", ctx.AppName));
+                confirmed = context.PromptYesNo(title, true);
             }
 
             if (confirmed)
