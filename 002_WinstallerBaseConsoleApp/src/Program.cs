@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using Winstaller.Core;
 using Winstaller.Core.Configuration;
 using Winstaller.Core.Implementation;
