@@ -21,8 +21,9 @@ namespace Winstaller.Base.ConsoleApp
             {
                 await RunAsync(typed, context);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is ThreadAbortException))
             {
+                // A thread abort is the process ending after the step has already raised its event.
                 context.WriteError(ex.Message);
                 typed.RaiseCanceled();
             }
