@@ -1,12 +1,34 @@
 using System;
+using System.IO;
+using System.Linq;
 using Winstaller.Core.Configuration;
 using Winstaller.Core.Interfaces;
 
 namespace Winstaller.Core
 {
+    /// <summary>
+    /// The run's mode from the arguments and the executable's file name: uninstall.exe or
+    /// -uninstall uninstalls; updater.exe with an updater configured checks for updates.
+    /// </summary>
     public class AppModeDetector
     {
-        public AppModeDetector(IRegistry registry) { throw new NotImplementedException(); }
-        public AppMode DetectMode(string exePath, InstallerConfig config, string[] args) { throw new NotImplementedException(); }
+        /// <summary>The registry is not consulted: the file name and arguments decide.</summary>
+        public AppModeDetector(IRegistry registry)
+        {
+        }
+
+        public AppMode DetectMode(string exePath, InstallerConfig config, string[] args)
+        {
+            string fileName = Path.GetFileName(exePath ?? string.Empty);
+            if (args.Contains("-uninstall") || string.Equals(fileName, "uninstall.exe", StringComparison.OrdinalIgnoreCase))
+            {
+                return AppMode.Uninstall;
+            }
+            if (config.Updater != null && string.Equals(fileName, "updater.exe", StringComparison.OrdinalIgnoreCase))
+            {
+                return AppMode.AutoUpdater;
+            }
+            return AppMode.Install;
+        }
     }
 }

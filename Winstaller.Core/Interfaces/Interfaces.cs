@@ -87,7 +87,12 @@ namespace Winstaller.Core.Interfaces
         bool IsRtfFormat(IInstallerContext context, IDictionary<string, object>? properties);
     }
 
+    /// <summary>Where a downloaded update installer waits until it has run.</summary>
     public interface IPendingUpdateManager
     {
+        /// <summary>The path for the installer file of that version; its folder is created.</summary>
+        string GetUpdatePath(string productCode, string version, string fileName);
+        /// <summary>Removes the product's pending updates, once they have run.</summary>
+        void Clear(string productCode);
     }
 }
