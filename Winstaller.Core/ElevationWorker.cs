@@ -54,11 +54,10 @@ namespace Winstaller.Core
                 {
                     throw new InvalidOperationException("The supervising installer sent no choices.");
                 }
-                var context = BuildContext(config, logger, JObject.Parse(line));
-                logger.Info($"Elevated worker runs step {stepIndex} in {context.InstallationPath}");
-
                 try
                 {
+                    var context = BuildContext(config, logger, JObject.Parse(line));
+                    logger.Info($"Elevated worker runs step {stepIndex} in {context.InstallationPath}");
                     var progress = new LineProgress(p => Send(new JObject
                     {
                         ["type"] = "progress",

@@ -144,7 +144,7 @@ namespace Winstaller.Tests.Updater
             Assert.Equal("system", context.Data["Installation.Type"]);
             Assert.Equal(fail ? "v1" : "v2", File.ReadAllText(Path.Combine(_app, "app.txt")));
             Assert.Equal(!fail, File.Exists(Path.Combine(_app, "new.txt")));
-            Assert.Equal(!fail, Marker("launched") != null);
+            Assert.True(fail ? !File.Exists(Path.Combine(_dir, "launched")) : Marker("launched") != null);
         }
 
         private sealed class FakeRegistry : IRegistry
@@ -183,7 +183,7 @@ namespace Winstaller.Tests.Updater
             string? choices = null;
             ElevationWorker.StartProcess = psi =>
             {
-                string pipeName = psi.Arguments.Split(' ').Single(a => a.StartsWith("-pipeName=")).Substring(10);
+                string pipeName = Arg(psi, "-pipeName=");
                 Assert.Contains("-elevate-step=3", psi.Arguments);
                 Assert.Equal("runas", psi.Verb);
                 Task.Run(() =>
@@ -213,6 +213,28 @@ namespace Winstaller.Tests.Updater
             var report = Assert.Single(reports);
             Assert.Equal((40, "Copying", "a.txt"), (report.Percentage, report.Status, report.LogMessage));
         }
+
+        [Fact]
+        public async Task ElevatedStep_WorkerRunsTheInstallAndSupervisorRelaysIt()
+        {
+            ElevationWorker.StartProcess = psi =>
+            {
+                Task.Run(() => ElevationWorker.RunElevatedStepWorkerAsync(int.Parse(Arg(psi, "-elevate-step=")), Arg(psi, "-pipeName="), _config, _logger));
+                return null;
+            };
+            var context = Context();
+            context.InstallationPath = Path.Combine(_dir, "machine");
+            context.Data["Installation.Type"] = "system";
+            var reports = new List<InstallationProgress>();
+
+            await ElevationWorker.RunStepElevatedAsync(1, context, new SyncProgress(reports.Add), CancellationToken.None);
+
+            Assert.NotEmpty(reports);
+            Assert.True(File.Exists(Path.Combine(_dir, "machine", "install-manifest.json")));
+        }
+
+        private static string Arg(ProcessStartInfo psi, string prefix)
+            => psi.Arguments.Split(' ').Single(a => a.StartsWith(prefix)).Substring(prefix.Length);
 
         private sealed class SyncProgress : IProgress<InstallationProgress>
         {
