@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Threading;
 using System.Threading.Tasks;
 using Winstaller.Core;
@@ -36,11 +38,11 @@ namespace Winstaller.Tests.Updater
                 Name = "App",
                 Version = "1.0",
                 ProductCode = "wupd" + Guid.NewGuid().ToString("N"),
-                Updater = new UpdaterConfig { Url = new Uri(Path.Combine(_dir, "feed.json")).AbsoluteUri, Run = "run.sh" }
+                Updater = new UpdaterConfig { Url = new Uri(Path.Combine(_dir, "feed.json")).AbsoluteUri, Run = "app.exe" }
             };
             File.WriteAllText(Path.Combine(_app, "install-manifest.json"), "{\"version\":\"1.2.0\",\"installationType\":\"system\"}");
             File.WriteAllText(Path.Combine(_app, "app.txt"), "v1");
-            Script(Path.Combine(_app, "run.sh"), "launched");
+            Exe(Path.Combine(_app, "app.exe"), "launched");
         }
 
         public void Dispose()
@@ -50,10 +52,23 @@ namespace Winstaller.Tests.Updater
             Directory.Delete(_dir, true);
         }
 
-        private void Script(string path, string marker)
+        /// <summary>Stand-in for the app and for a downloaded installer: an exe that writes its arguments to _dir/marker.</summary>
+        private void Exe(string path, string marker)
         {
-            File.WriteAllText(path, $"#!/bin/sh\necho \"$@\" > \"{_dir}/{marker}\"\n");
-            Process.Start("chmod", $"+x \"{path}\"")!.WaitForExit();
+            var name = new AssemblyName(Path.GetFileNameWithoutExtension(path));
+            var asm = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Save, Path.GetDirectoryName(path));
+            var type = asm.DefineDynamicModule(name.Name, Path.GetFileName(path)).DefineType("P", TypeAttributes.Public);
+            var main = type.DefineMethod("Main", MethodAttributes.Public | MethodAttributes.Static, typeof(void), new[] { typeof(string[]) });
+            var il = main.GetILGenerator();
+            il.Emit(OpCodes.Ldstr, Path.Combine(_dir, marker));
+            il.Emit(OpCodes.Ldstr, " ");
+            il.Emit(OpCodes.Ldarg_0);
+            il.Emit(OpCodes.Call, typeof(string).GetMethod("Join", new[] { typeof(string), typeof(string[]) })!);
+            il.Emit(OpCodes.Call, typeof(File).GetMethod("WriteAllText", new[] { typeof(string), typeof(string) })!);
+            il.Emit(OpCodes.Ret);
+            type.CreateType();
+            asm.SetEntryPoint(main, PEFileKinds.ConsoleApplication);
+            asm.Save(Path.GetFileName(path));
         }
 
         private string? Marker(string name)
@@ -109,6 +124,18 @@ namespace Winstaller.Tests.Updater
 
             Assert.Equal("next", outcome);
             Assert.NotNull(Marker("launched"));
+        }
+
+        [Fact]
+        public async Task NewerVersion_DownloadsAndStartsItWithAutoUpdateInstall()
+        {
+            Exe(Path.Combine(_dir, "setup.exe"), "installer");
+
+            var (outcome, _) = await Check("{\"version\":\"1.10\",\"url\":\"setup.exe\"}");
+
+            Assert.Equal("next", outcome);
+            Assert.Equal("-auto-update-install -silent", Marker("installer"));
+            Assert.False(File.Exists(Path.Combine(_dir, "launched")));
         }
 
         [Theory]
