@@ -27,8 +27,6 @@ namespace Winstaller.Core.Services
     /// </summary>
     public class AutoUpdaterService
     {
-        private const string ManifestFileName = "install-manifest.json";
-
         private readonly IRegistry _registry;
         private readonly ILogger _logger;
 
@@ -45,7 +43,7 @@ namespace Winstaller.Core.Services
         public string FindInstallationFolder(string productCode, string? exePath, string fallback)
         {
             string? exeDir = string.IsNullOrEmpty(exePath) ? null : Path.GetDirectoryName(exePath);
-            if (!string.IsNullOrEmpty(exeDir) && File.Exists(Path.Combine(exeDir, ManifestFileName)))
+            if (!string.IsNullOrEmpty(exeDir) && File.Exists(Path.Combine(exeDir, UninstallerService.ManifestFileName)))
             {
                 return exeDir!;
             }
@@ -71,7 +69,7 @@ namespace Winstaller.Core.Services
         /// <summary>install-manifest.json of the folder, or null when it is missing.</summary>
         public InstallManifest? ReadManifest(string installationFolder)
         {
-            string path = Path.Combine(installationFolder, ManifestFileName);
+            string path = Path.Combine(installationFolder, UninstallerService.ManifestFileName);
             if (!File.Exists(path))
             {
                 return null;
@@ -180,7 +178,7 @@ namespace Winstaller.Core.Services
 
         private string? GetUninstallValue(string productCode, string name)
         {
-            string keyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + productCode;
+            string keyPath = UninstallerService.GetUninstallKey(productCode);
             object? value = _registry.GetValue(false, keyPath, name) ?? _registry.GetValue(true, keyPath, name);
             return value?.ToString();
         }
