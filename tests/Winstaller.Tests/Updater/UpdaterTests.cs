@@ -127,15 +127,48 @@ namespace Winstaller.Tests.Updater
         }
 
         [Fact]
-        public async Task NewerVersion_DownloadsAndStartsItWithAutoUpdateInstall()
+        public void Programs_UpdaterInstallsNewerVersionAndRelaunchesApp()
         {
-            Exe(Path.Combine(_dir, "setup.exe"), "installer");
+            string app = Path.Combine(_dir, "installed");
+            File.WriteAllText(Path.Combine(_dir, "feed.json"), $"{{\"version\":\"2.0\",\"url\":\"v2/{NameNormalizer.Normalize(_config.Name)}.exe\"}}");
+            Assert.Equal(0, Run(Build("1.0", app), "-silent"));
+            string v2 = Build("2.0", app);
 
-            var (outcome, _) = await Check("{\"version\":\"1.10\",\"url\":\"setup.exe\"}");
+            Assert.Equal(0, Run(Path.Combine(app, "updater.exe"), "-silent"));
 
-            Assert.Equal("next", outcome);
-            Assert.Equal("-auto-update-install -silent", Marker("installer"));
-            Assert.False(File.Exists(Path.Combine(_dir, "launched")));
+            Assert.Equal("", Marker("launched"));
+            Assert.Equal("2.0", File.ReadAllText(Path.Combine(app, "app.txt")));
+            Thread.Sleep(1000); // the update installer ends after starting the app
+        }
+
+        private string Build(string version, string app)
+        {
+            string src = Directory.CreateDirectory(Path.Combine(_dir, "v" + version[0])).FullName;
+            File.WriteAllText(Path.Combine(src, "app.txt"), version);
+            File.Copy(Path.Combine(_app, "app.exe"), Path.Combine(src, "app.exe"));
+            File.WriteAllText(Path.Combine(src, "w.json"), Newtonsoft.Json.JsonConvert.SerializeObject(new
+            {
+                name = _config.Name, version, productCode = _config.ProductCode, target = "console",
+                steps = new[] { new { name = "install" } },
+                installation = new { dir = app },
+                content = new[] { new { type = "file", source = "app.txt" }, new { type = "file", source = "app.exe" } },
+                updater = new { url = _config.Updater!.Url, run = "app.exe" }
+            }));
+            Assert.Equal(0, Run(Path.Combine(Bin, "winstaller.exe"), $"build \"{src}/w.json\" \"{src}\""));
+            return Path.Combine(src, NameNormalizer.Normalize(_config.Name) + ".exe");
+        }
+
+        private static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../bin"));
+
+        private int Run(string exe, string args)
+        {
+            var psi = new ProcessStartInfo("mono", $"\"{exe}\" {args}") { UseShellExecute = false };
+            foreach (var v in new[] { "TMPDIR", "LOCALAPPDATA", "PROGRAMFILES", "HOME" }) psi.EnvironmentVariables[v] = _dir;
+            using (var p = Process.Start(psi)!)
+            {
+                p.WaitForExit();
+                return p.ExitCode;
+            }
         }
 
         [Theory]
