@@ -132,7 +132,7 @@ namespace Winstaller.Tests.Updater
             string app = Path.Combine(_dir, "installed");
             File.WriteAllText(Path.Combine(_dir, "feed.json"), $"{{\"version\":\"2.0\",\"url\":\"v2/{NameNormalizer.Normalize(_config.Name)}.exe\"}}");
             Assert.Equal(0, Run(Build("1.0", app), "-silent"));
-            string v2 = Build("2.0", app);
+            Build("2.0", app);
 
             Assert.Equal(0, Run(Path.Combine(app, "updater.exe"), "-silent"));
 
