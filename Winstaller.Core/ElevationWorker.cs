@@ -23,7 +23,8 @@ namespace Winstaller.Core
     /// Runs one step's work in an elevated copy of the installer. The supervisor starts the copy
     /// with -elevate-step=N -pipeName=X and sends the run's choices over the pipe; the worker
     /// answers with one JSON object per line: {"type":"progress","percentage":..,"status":..,"log":..},
-    /// then {"type":"done"} or {"type":"error","status":"message"}.
+    /// then {"type":"done"} or {"type":"error","status":"message"}. Under Mono the pipe is a Unix
+    /// socket in the temp folder, so both ends need the same TMPDIR.
     /// </summary>
     public static class ElevationWorker
     {
