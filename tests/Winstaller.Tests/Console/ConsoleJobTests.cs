@@ -22,8 +22,6 @@ namespace Winstaller.Tests.Console
             {
                 Directory.CreateDirectory(Path.Combine(_root, dir));
             }
-
-            LocalizationManager.Initialize();
         }
 
         public void Dispose()
