@@ -13,7 +13,7 @@ namespace Winstaller.Cli.Services
 {
     /// <summary>
     /// Stamps the product's name, publisher and version into the RT_VERSION resource of a copied
-    /// template. dnlib's native writer rewrites the file and keeps the rest of its PE layout.
+    /// template. dnlib writes the module back with its metadata preserved.
     /// </summary>
     public static class VersionInfoUpdater
     {
@@ -50,14 +50,14 @@ namespace Winstaller.Cli.Services
                 typeDir.Directories.Add(nameDir);
                 resources.Root.Directories.Add(typeDir);
 
-                var options = new NativeModuleWriterOptions(module, false)
+                var options = new ModuleWriterOptions(module)
                 {
-                    KeepWin32Resources = false,
                     Win32Resources = resources
                 };
+                options.MetadataOptions.Flags |= MetadataFlags.PreserveAll;
                 using (var output = new MemoryStream())
                 {
-                    module.NativeWrite(output, options);
+                    module.Write(output, options);
                     image = output.ToArray();
                 }
             }
