@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Services;
 using Winstaller.Core.Interfaces;
 
 namespace Winstaller.Core
@@ -20,11 +21,11 @@ namespace Winstaller.Core
         public AppMode DetectMode(string exePath, InstallerConfig config, string[] args)
         {
             string fileName = Path.GetFileName(exePath ?? string.Empty);
-            if (args.Contains("-uninstall") || string.Equals(fileName, "uninstall.exe", StringComparison.OrdinalIgnoreCase))
+            if (args.Contains("-uninstall") || string.Equals(fileName, UninstallerService.UninstallerFileName, StringComparison.OrdinalIgnoreCase))
             {
                 return AppMode.Uninstall;
             }
-            if (config.Updater != null && string.Equals(fileName, "updater.exe", StringComparison.OrdinalIgnoreCase))
+            if (config.Updater != null && string.Equals(fileName, UninstallerService.UpdaterFileName, StringComparison.OrdinalIgnoreCase))
             {
                 return AppMode.AutoUpdater;
             }

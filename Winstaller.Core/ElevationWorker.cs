@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Context;
 using Winstaller.Core.Implementation;
 using Winstaller.Core.Interfaces;
 using Winstaller.Core.Services;
@@ -88,11 +89,11 @@ namespace Winstaller.Core
         /// <summary>True for a machine-wide run without admin rights while Data["Elevation.Allow"] is "true".</summary>
         public static bool ShouldElevate(IInstallerContext context)
         {
-            string? type = context.Data.TryGetValue("Installation.Type", out var chosen)
+            string? type = context.Data.TryGetValue(ContextDataKeys.InstallationType, out var chosen)
                 ? chosen
                 : context.GetService<InstallerConfig>()?.Installation?.Type;
             return string.Equals(type, "system", StringComparison.OrdinalIgnoreCase)
-                && context.Data.TryGetValue("Elevation.Allow", out var allow) && allow == "true"
+                && context.Data.TryGetValue(ContextDataKeys.ElevationAllow, out var allow) && allow == "true"
                 && !new EnvironmentService().IsAdministrator();
         }
 

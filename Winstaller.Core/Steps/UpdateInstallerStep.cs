@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Context;
 using Winstaller.Core.Interfaces;
 using Winstaller.Core.Services;
 using Winstaller.Sdk;
@@ -62,7 +63,7 @@ namespace Winstaller.Core.Steps
             string? type = updater.ReadManifest(folder)?.InstallationType;
             if (!string.IsNullOrEmpty(type))
             {
-                context.Data["Installation.Type"] = type!;
+                context.Data[ContextDataKeys.InstallationType] = type!;
             }
             context.GetService<ILogger>()?.Info($"Updating the installation in {folder}");
 
