@@ -627,7 +627,7 @@ namespace Winstaller.Base
                 var licenseStepService = new LicenseStepService();
 
                 // Create WPF headless handlers
-                var installerView = new Winstaller.Base.Services.View();
+                var installerView = new Winstaller.Base.Services.View(showUi);
                 var dialogService = new Winstaller.Base.Services.WpfDialogService();
 
                 // Every call returns the same instance created above, so all steps share one set

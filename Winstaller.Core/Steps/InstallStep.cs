@@ -17,6 +17,30 @@ namespace Winstaller.Core.Steps
         public StepConfig? Config { get; set; }
         /// <summary>0-based position in the pipeline.</summary>
         public int StepIndex { get; set; }
+
+        /// <summary>
+        /// A run without a page (the window installer's -silent): installs off the caller's thread,
+        /// then raises Next, or Canceled when the install fails.
+        /// </summary>
+        public override void Start(object? parameter)
+        {
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    await InstallAsync(new Progress<InstallationProgress>(), CancellationToken.None).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Context.GetService<ILogger>()?.LogException(ex, "Install failed.");
+                    RaiseCanceled();
+                    return;
+                }
+
+                RaiseNext();
+            });
+        }
+
         /// <summary>Runs the install work, in an elevated copy of the installer when the run needs one.</summary>
         public Task InstallAsync(IProgress<InstallationProgress> progress, CancellationToken cancellationToken)
         {

@@ -18,6 +18,30 @@ namespace Winstaller.Core.Steps
         /// <summary>1-based position of this step in the pipeline, and the pipeline's length.</summary>
         public int CurrentStep { get; set; }
         public int TotalSteps { get; set; }
+
+        /// <summary>
+        /// A run without a page (the window installer's -silent): removes off the caller's thread,
+        /// then raises Next, or Canceled when the removal fails.
+        /// </summary>
+        public override void Start(object? parameter)
+        {
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    await ExecuteAsync(Context, new Progress<InstallationProgress>(), CancellationToken.None).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Context.GetService<ILogger>()?.LogException(ex, "Uninstall failed.");
+                    RaiseCanceled();
+                    return;
+                }
+
+                RaiseNext();
+            });
+        }
+
         /// <summary>Runs the removal, in an elevated copy of the uninstaller when the run needs one.</summary>
         public Task ExecuteAsync(IInstallerContext context, IProgress<InstallationProgress> progress, CancellationToken cancellationToken)
         {

@@ -7,18 +7,25 @@ namespace Winstaller.Base.Services
 {
     /// <summary>
     /// WPF implementation of IView. Each step with a [WindowsView] gets a fresh page in the main
-    /// window, which is created and shown on the first such step; any other step is started directly.
+    /// window, which is created and shown on the first such step; any other step, and every step of
+    /// a run without UI, is started directly.
     /// </summary>
     public class View : IView
     {
+        private readonly bool _showUi;
         private MainWindow? _mainWindow;
+
+        public View(bool showUi)
+        {
+            _showUi = showUi;
+        }
 
         public void DisplayStep(IStep step)
         {
             if (step == null) return;
 
             IStepView? stepView = null;
-            var windowsViewAttr = StepReader.GetWindowsView(step.GetType());
+            var windowsViewAttr = _showUi ? StepReader.GetWindowsView(step.GetType()) : null;
             if (windowsViewAttr != null)
             {
                 // Pages and the window belong to the UI thread, while the pipeline calls from a
@@ -38,7 +45,7 @@ namespace Winstaller.Base.Services
                 });
             }
 
-            // Reached when there is no attribute or no page could be built.
+            // Reached without UI, or when there is no attribute or no page could be built.
             if (stepView == null)
             {
                 step.Start(null);

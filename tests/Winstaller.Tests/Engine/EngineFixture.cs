@@ -80,7 +80,7 @@ namespace Winstaller.Tests.Engine
                 [typeof(InstallerConfig)] = Config, [typeof(CopyService)] = copy, [typeof(UninstallerService)] = uninstaller,
                 [typeof(PostInstallService)] = post, [typeof(InstallExecutor)] = Journal, [typeof(ILogger)] = new NullLogger(),
                 [typeof(IFileSystem)] = Fs, [typeof(IRegistry)] = Registry, [typeof(IShortcutManager)] = Shortcuts,
-                [typeof(IPathVariableResolver)] = Resolver,
+                [typeof(IPathVariableResolver)] = Resolver, [typeof(IInstallStep)] = new InstallStepService(), [typeof(IUninstallStep)] = new UninstallStepService(),
             };
             return new InstallerContext
             {
