@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using Winstaller.Core;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Context;
 using Winstaller.Core.Implementation;
 using Winstaller.Core.Interfaces;
 using Winstaller.Core.Models;
@@ -300,6 +301,15 @@ namespace Winstaller.Base.ConsoleApp
                 installationPath = Path.Combine(installTypeRoot, dirTemplate);
             }
 
+            // In uninstall mode the manifest beside the exe records where and how the product was installed.
+            var recorded = isUninstall && File.Exists(manifestPath)
+                ? JsonHelper.Deserialize<InstallManifest>(File.ReadAllText(manifestPath, System.Text.Encoding.UTF8))
+                : null;
+            if (recorded != null)
+            {
+                installationPath = string.IsNullOrEmpty(recorded.InstallationPath) ? exeDir : recorded.InstallationPath;
+            }
+
             byte[]? embeddedResourcesBytes = null;
             if (!string.IsNullOrEmpty(thisExePath))
             {
@@ -334,6 +344,10 @@ namespace Winstaller.Base.ConsoleApp
             context.Data["Config.Installation.Dir"] = (config.Installation != null && !string.IsNullOrEmpty(config.Installation.Dir))
                 ? config.Installation.Dir!
                 : "%appname%";
+            if (recorded != null)
+            {
+                context.Data[ContextDataKeys.InstallationType] = recorded.InstallationType;
+            }
 
             _fileSystem = new WindowsFileSystem();
             IFileSystem fileSystem = _fileSystem;

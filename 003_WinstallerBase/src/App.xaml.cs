@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Threading;
 using Winstaller.Core;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Context;
 using Winstaller.Core.Implementation;
 using Winstaller.Core.Interfaces;
 using Winstaller.Core.Models;
@@ -542,6 +543,16 @@ namespace Winstaller.Base
                     installationPath = Path.Combine(installTypeRoot, dirTemplate);
                 }
 
+                // In uninstall mode the manifest beside the exe records where and how the product was installed.
+                string recordedManifestPath = Path.Combine(exeDir, "install-manifest.json");
+                var recorded = isUninstall && File.Exists(recordedManifestPath)
+                    ? JsonHelper.Deserialize<InstallManifest>(File.ReadAllText(recordedManifestPath, System.Text.Encoding.UTF8))
+                    : null;
+                if (recorded != null)
+                {
+                    installationPath = string.IsNullOrEmpty(recorded.InstallationPath) ? exeDir : recorded.InstallationPath;
+                }
+
                 // Read embedded EmbeddedResources dictionary from SFX payload
                 byte[]? embeddedResourcesBytes = null;
                 if (!string.IsNullOrEmpty(thisExePath))
@@ -578,6 +589,10 @@ namespace Winstaller.Base
                 context.Data["Config.Installation.Dir"] = (config.Installation != null && !string.IsNullOrEmpty(config.Installation.Dir))
                     ? config.Installation.Dir!
                     : "%appname%";
+                if (recorded != null)
+                {
+                    context.Data[ContextDataKeys.InstallationType] = recorded.InstallationType;
+                }
 
                 // From here the process ends only through an explicit Shutdown call, normally the
                 // one posted at the end of the background task. Closing the last window does not

@@ -173,6 +173,24 @@ namespace Winstaller.Tests.Console
             Assert.False(File.Exists(Path.Combine(Lad("Plain"), "a.txt")));
         }
 
+        [Fact]
+        public void Job6_UninstallExe_HandsItsStepsTheRecordedInstallation()
+        {
+            string config = Path.Combine(_root, "src", "winstaller.json");
+            File.WriteAllText(Path.Combine(_root, "src", "a.txt"), "hi");
+            File.WriteAllText(config, "{\"name\":\"Plug\",\"version\":\"1.0\",\"productCode\":\"plug-app\",\"target\":\"console\",\"installation\":{\"dir\":\"MyPlugTest\"}," +
+                $"\"plugins\":[\"{Path.Combine(RepoDir, "examples", "plugin", "bin", "GreetingPlugin.dll")}\"],\"content\":[{{\"type\":\"file\",\"source\":\"a.txt\"}}]," +
+                "\"steps\":[{\"name\":\"install\"}],\"uninstallSteps\":[{\"name\":\"confirmuninstall\"},{\"name\":\"write-greeting\"},{\"name\":\"uninstall\"}]}");
+            Assert.Equal(0, Run(Path.Combine(RepoDir, "bin", "winstaller.exe"), $"build \"{config}\" \"{Path.Combine(_root, "out")}\"").Code);
+            Assert.Equal(0, Run(Directory.GetFiles(Path.Combine(_root, "out"), "*.exe").Single(), "-silent").Code);
+
+            var uninstall = Run(Path.Combine(Lad("MyPlugTest"), "uninstall.exe"), "-silent");
+
+            Assert.Equal(0, uninstall.Code);
+            Assert.False(File.Exists(Path.Combine(Lad("MyPlugTest"), "a.txt")));
+            Assert.Equal("Hello, friend!", File.ReadAllText(Path.Combine(Lad("MyPlugTest"), "greeting-note.txt")).Trim());
+        }
+
         /// <summary>A plain config.json beside its sources: one file, a desktop shortcut, a licence, an "xx" translation.</summary>
         private string PlainConfig(string steps, string extraContent = "")
         {
