@@ -301,15 +301,6 @@ namespace Winstaller.Base.ConsoleApp
                 installationPath = Path.Combine(installTypeRoot, dirTemplate);
             }
 
-            // In uninstall mode the manifest beside the exe records where and how the product was installed.
-            var recorded = isUninstall && File.Exists(manifestPath)
-                ? JsonHelper.Deserialize<InstallManifest>(File.ReadAllText(manifestPath, System.Text.Encoding.UTF8))
-                : null;
-            if (recorded != null)
-            {
-                installationPath = string.IsNullOrEmpty(recorded.InstallationPath) ? exeDir : recorded.InstallationPath;
-            }
-
             byte[]? embeddedResourcesBytes = null;
             if (!string.IsNullOrEmpty(thisExePath))
             {
@@ -344,10 +335,6 @@ namespace Winstaller.Base.ConsoleApp
             context.Data["Config.Installation.Dir"] = (config.Installation != null && !string.IsNullOrEmpty(config.Installation.Dir))
                 ? config.Installation.Dir!
                 : "%appname%";
-            if (recorded != null)
-            {
-                context.Data[ContextDataKeys.InstallationType] = recorded.InstallationType;
-            }
 
             _fileSystem = new WindowsFileSystem();
             IFileSystem fileSystem = _fileSystem;
@@ -385,6 +372,15 @@ namespace Winstaller.Base.ConsoleApp
             var installStepService = new InstallStepService();
             var uninstallStepService = new UninstallStepService();
             var licenseStepService = new LicenseStepService();
+
+            // In uninstall mode the manifest beside the exe records where and how the product was installed.
+            var recorded = isUninstall ? updateService.ReadManifest(exeDir) : null;
+            if (recorded != null)
+            {
+                context.InstallationPath = string.IsNullOrEmpty(recorded.InstallationPath) ? exeDir : recorded.InstallationPath;
+                pathResolver.SetVariable("installation", context.InstallationPath);
+                context.Data[ContextDataKeys.InstallationType] = recorded.InstallationType;
+            }
 
             var installerView = new ConsoleView(isSilent);
             var dialogService = new ConsoleDialogService(isSilent);

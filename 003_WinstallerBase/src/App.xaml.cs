@@ -543,16 +543,6 @@ namespace Winstaller.Base
                     installationPath = Path.Combine(installTypeRoot, dirTemplate);
                 }
 
-                // In uninstall mode the manifest beside the exe records where and how the product was installed.
-                string recordedManifestPath = Path.Combine(exeDir, "install-manifest.json");
-                var recorded = isUninstall && File.Exists(recordedManifestPath)
-                    ? JsonHelper.Deserialize<InstallManifest>(File.ReadAllText(recordedManifestPath, System.Text.Encoding.UTF8))
-                    : null;
-                if (recorded != null)
-                {
-                    installationPath = string.IsNullOrEmpty(recorded.InstallationPath) ? exeDir : recorded.InstallationPath;
-                }
-
                 // Read embedded EmbeddedResources dictionary from SFX payload
                 byte[]? embeddedResourcesBytes = null;
                 if (!string.IsNullOrEmpty(thisExePath))
@@ -589,10 +579,6 @@ namespace Winstaller.Base
                 context.Data["Config.Installation.Dir"] = (config.Installation != null && !string.IsNullOrEmpty(config.Installation.Dir))
                     ? config.Installation.Dir!
                     : "%appname%";
-                if (recorded != null)
-                {
-                    context.Data[ContextDataKeys.InstallationType] = recorded.InstallationType;
-                }
 
                 // From here the process ends only through an explicit Shutdown call, normally the
                 // one posted at the end of the background task. Closing the last window does not
@@ -640,6 +626,15 @@ namespace Winstaller.Base
                 var installStepService = new InstallStepService();
                 var uninstallStepService = new UninstallStepService();
                 var licenseStepService = new LicenseStepService();
+
+                // In uninstall mode the manifest beside the exe records where and how the product was installed.
+                var recorded = isUninstall ? updateService.ReadManifest(exeDir) : null;
+                if (recorded != null)
+                {
+                    context.InstallationPath = string.IsNullOrEmpty(recorded.InstallationPath) ? exeDir : recorded.InstallationPath;
+                    pathResolver.SetVariable("installation", context.InstallationPath);
+                    context.Data[ContextDataKeys.InstallationType] = recorded.InstallationType;
+                }
 
                 // Create WPF headless handlers
                 var installerView = new Winstaller.Base.Services.View(showUi);
