@@ -24,21 +24,7 @@ namespace Winstaller.Core.Steps
         /// </summary>
         public override void Start(object? parameter)
         {
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    await InstallAsync(new Progress<InstallationProgress>(), CancellationToken.None).ConfigureAwait(false);
-                }
-                catch (Exception ex)
-                {
-                    Context.GetService<ILogger>()?.LogException(ex, "Install failed.");
-                    RaiseCanceled();
-                    return;
-                }
-
-                RaiseNext();
-            });
+            BackgroundStart.Run(this, () => InstallAsync(new Progress<InstallationProgress>(), CancellationToken.None), "Install failed.");
         }
 
         /// <summary>Runs the install work, in an elevated copy of the installer when the run needs one.</summary>

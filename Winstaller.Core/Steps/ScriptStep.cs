@@ -1,6 +1,4 @@
-using System;
 using System.Threading;
-using System.Threading.Tasks;
 using Winstaller.Core.Configuration;
 using Winstaller.Sdk;
 using Winstaller.Sdk.Steps;
@@ -24,21 +22,7 @@ namespace Winstaller.Core.Steps
         /// </summary>
         public override void Start(object? parameter)
         {
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    await Script.RunAsync(Context, CancellationToken.None);
-                }
-                catch (Exception ex)
-                {
-                    Context.GetService<ILogger>()?.LogException(ex, $"Script '{Config?.Name ?? Script.GetType().Name}' failed.");
-                    RaiseCanceled();
-                    return;
-                }
-
-                RaiseNext();
-            });
+            BackgroundStart.Run(this, () => Script.RunAsync(Context, CancellationToken.None), $"Script '{Config?.Name ?? Script.GetType().Name}' failed.");
         }
     }
 }

@@ -25,21 +25,7 @@ namespace Winstaller.Core.Steps
         /// </summary>
         public override void Start(object? parameter)
         {
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    await ExecuteAsync(Context, new Progress<InstallationProgress>(), CancellationToken.None).ConfigureAwait(false);
-                }
-                catch (Exception ex)
-                {
-                    Context.GetService<ILogger>()?.LogException(ex, "Uninstall failed.");
-                    RaiseCanceled();
-                    return;
-                }
-
-                RaiseNext();
-            });
+            BackgroundStart.Run(this, () => ExecuteAsync(Context, new Progress<InstallationProgress>(), CancellationToken.None), "Uninstall failed.");
         }
 
         /// <summary>Runs the removal, in an elevated copy of the uninstaller when the run needs one.</summary>
