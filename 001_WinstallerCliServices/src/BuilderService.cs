@@ -65,7 +65,8 @@ namespace Winstaller.Cli.Services
                 }
 
                 // A null target means "windows", and the comparison ignores case and surrounding
-                // whitespace. Only "windows", "console" and "both" select templates.
+                // whitespace. Only "windows", "console" and "both" select templates; without an
+                // explicit template, any other value fails the build.
                 string target = (_config.Target ?? "windows").Trim().ToLowerInvariant();
                 string normalizedName = NameNormalizer.Normalize(_config.Name);
 
@@ -85,6 +86,12 @@ namespace Winstaller.Cli.Services
                 {
                     bool buildWindows = target == "windows" || target == "both";
                     bool buildConsole = target == "console" || target == "both";
+                    if (!buildWindows && !buildConsole)
+                    {
+                        var msg = $"Unknown target '{_config.Target}'. Use \"windows\", \"console\" or \"both\".";
+                        _logger.Error(msg);
+                        throw new BuildException(msg);
+                    }
 
                     if (buildWindows)
                     {

@@ -199,7 +199,8 @@ namespace Winstaller.Base.ConsoleApp
             if (!string.IsNullOrEmpty(thisExePath))
             {
                 string stablePluginsDir = Path.Combine(Path.GetTempPath(), "winstaller", "plugins", NameNormalizer.Normalize(config.ProductCode), NameNormalizer.Normalize(config.Version));
-                string pluginsDir = isElevateStep
+                // Elevated workers and RunAsAdmin runs load only their own per-run copy.
+                string pluginsDir = isElevateStep || config.RunAsAdmin
                     ? stablePluginsDir + "_" + Guid.NewGuid().ToString("N")
                     : stablePluginsDir;
 
@@ -278,6 +279,8 @@ namespace Winstaller.Base.ConsoleApp
                 {
                     logger.Warning($"Another instance of Winstaller with ProductCode {config.ProductCode} is already running.");
                     SessionEnvironment.WriteConsoleError(LocalizationManager.GetString("App_Error_AlreadyRunning") ?? "Another instance of this installer is already running.");
+                    // The shared plugin folder belongs to the running instance.
+                    _extractedPluginsDir = null;
                     return 1;
                 }
             }

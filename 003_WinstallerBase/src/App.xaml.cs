@@ -281,9 +281,10 @@ namespace Winstaller.Base
                         File.Copy(thisExePath, tempExePath, true);
 
                         var newArgs = e.Args.ToList();
-                        // The shadow reads this back at the top of its own run, trimming the
-                        // quotes, and its OnExit schedules this folder for deletion.
-                        newArgs.Add($"--shadow-updater-dir=\"{tempUpdaterDir}\"");
+                        // The shadow reads this back at the top of its own run, and its OnExit
+                        // schedules this folder for deletion. The join below quotes it when the
+                        // path holds a space.
+                        newArgs.Add($"--shadow-updater-dir={tempUpdaterDir}");
 
                         // Arguments containing a space are wrapped in quotes unless they already
                         // start with one, e.g. -config=C:\My Dir\c.json becomes "-config=C:\My
@@ -349,14 +350,16 @@ namespace Winstaller.Base
                 var pluginPaths = new List<string>();
                 if (!string.IsNullOrEmpty(thisExePath))
                 {
-                    // Non-elevated runs reuse this shared folder keyed by ProductCode and Version,
-                    // e.g. <temp>\winstaller\plugins\<code>\<version>. Whichever folder is used is
-                    // deleted on exit through _extractedPluginsDir.
+                    // Other runs reuse this shared folder keyed by ProductCode and Version, e.g.
+                    // <temp>\winstaller\plugins\<code>\<version>. Whichever folder is used is
+                    // deleted on exit through _extractedPluginsDir, unless the single-instance
+                    // guard turns this run away.
                     string stablePluginsDir = Path.Combine(Path.GetTempPath(), "winstaller", "plugins", NameNormalizer.Normalize(config.ProductCode), NameNormalizer.Normalize(config.Version));
 
-                    // Elevated workers extract their own copy of the embedded plugins into a
-                    // per-run folder instead of loading whatever is found in the shared one.
-                    string pluginsDir = isElevateStep
+                    // Elevated workers and RunAsAdmin runs (relaunched elevated below) extract their
+                    // own copy of the embedded plugins into a per-run folder instead of loading
+                    // whatever is found in the shared one.
+                    string pluginsDir = isElevateStep || config.RunAsAdmin
                         ? stablePluginsDir + "_" + Guid.NewGuid().ToString("N")
                         : stablePluginsDir;
 
@@ -513,6 +516,9 @@ namespace Winstaller.Base
                             SessionEnvironment.WriteConsoleError(dupMsg);
                         }
 
+                        // The shared plugin folder belongs to the running instance, so OnExit
+                        // must not delete it.
+                        _extractedPluginsDir = null;
                         Shutdown(1);
                         return;
                     }

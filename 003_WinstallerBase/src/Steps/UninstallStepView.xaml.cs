@@ -192,6 +192,7 @@ public partial class UninstallStepView : StepViewBase
     private void OnError(Exception ex)
     {
         IsPerformingCriticalWork = false;
+        _isUninstalling = false;
         var errorMsg = GetFriendlyErrorMessage(ex);
         StatusTextBlock.Text = errorMsg;
         AppendLog(LocalizationManager.GetString("InstallStep_ErrorLog", ex.Message));

@@ -178,6 +178,7 @@ namespace Winstaller.Tests.Cli
         [InlineData("windows", true, "My-App.exe")]
         [InlineData("both", true, "My-App.exe My-App.console.exe")]
         [InlineData("console", false, "My-App.exe")]
+        [InlineData("consol", false, "Unknown target 'consol'. Use \"windows\", \"console\" or \"both\".")]
         public async Task Target_finds_its_templates(string target, bool windowsInConfigBin, string expected)
         {
             using var t = new TempDir();

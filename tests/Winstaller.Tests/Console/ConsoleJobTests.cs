@@ -145,21 +145,24 @@ namespace Winstaller.Tests.Console
         [Fact]
         public void Job5_SecondInstance_IsRefused()
         {
-            string config = PlainConfig("installtype,install");
-            using (var first = Start(ConsoleExe, $"\"-config={config}\""))
+            Assert.Equal(0, Run(Path.Combine(RepoDir, "bin", "winstaller.exe"), $"build \"{Path.Combine(RepoDir, "examples", "plugin", "winstaller.json")}\" \"{Path.Combine(_root, "out")}\"").Code);
+            string exe = Path.Combine(_root, "out", "Hello-Greeting.exe");
+            using (var first = Start(exe, ""))
             {
                 var seen = new StringBuilder();
                 int c;
-                while ((c = first.StandardOutput.Read()) >= 0 && !seen.Append((char)c).ToString().Contains(LocalizationManager.GetString("InstallTypeStep_Title")))
+                while ((c = first.StandardOutput.Read()) >= 0 && !seen.Append((char)c).ToString().Contains("Who is installing?"))
                 {
                 }
 
-                var second = Run(ConsoleExe, $"\"-config={config}\"");
+                var second = Run(exe, "");
+                bool firstPluginsKept = Directory.Exists(Path.Combine(_root, "tmp", "winstaller", "plugins", "hello-greeting-example", "1.0.0"));
 
                 first.StandardInput.Close();
                 first.WaitForExit(120000);
                 Assert.Equal(1, second.Code);
                 Assert.Contains(LocalizationManager.GetString("App_Error_AlreadyRunning"), second.Err);
+                Assert.True(firstPluginsKept);
             }
         }
 
