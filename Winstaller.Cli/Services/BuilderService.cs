@@ -45,7 +45,7 @@ namespace Winstaller.Cli.Services
             // BuildAsync does not throw for build errors.
             try
             {
-                // 1. Validate all source files
+                // Validate all source files
                 _logger.Info("Validating source files...");
                 // All validations run before the output directory is created or any file is
                 // written, so a failed check leaves no partial installer. Source and destination
@@ -502,18 +502,15 @@ namespace Winstaller.Cli.Services
 
         private string? FindWinstallerConsoleExe() => FindBaseExe("winstaller-base-console.exe");
 
-        private string? FindWinstallerUIExe() => FindWinstallerWindowsExe();
-
         /// <summary>
         /// Generates a self-contained Windows executable file with embedded configuration and compressed payloads.
         /// </summary>
-        private async Task<string> GenerateInstallerExeAsync(string sourceExePath, string destinationExePath)
+        private async Task<string> GenerateInstallerExeAsync(string sourceExePath, string installerPath)
         {
             // The steps run in a fixed order: copy the template, stamp version info, apply the
             // icon, then append WCFG, WRES, WPLG, the optional WSIG and finally WPLD, then sign.
             // The block appended last sits at the end of the file. Skipped blocks (no resources,
             // no plugins, no signature) leave no tag at all.
-            var installerPath = destinationExePath;
 
             // Ensure output directory exists
             var outDir = Path.GetDirectoryName(installerPath);
@@ -561,16 +558,16 @@ namespace Winstaller.Cli.Services
                 }
             }
 
-            // 1. Embed serialized installer configuration at the end of the file
+            // Embed serialized installer configuration at the end of the file
             await EmbedConfigIntoExeAsync(installerPath);
 
-            // 1b. Embed UI resources archive at the end of the file
+            // Embed UI resources archive at the end of the file
             await EmbedResourcesIntoExeAsync(installerPath);
 
-            // 2. Embed plugin DLLs as a ZIP archive at the end of the file (WPLG format)
+            // Embed plugin DLLs as a ZIP archive at the end of the file (WPLG format)
             await EmbedPluginsIntoExeAsync(installerPath);
 
-            // 2.5. Generate and embed uninstaller signature if signing is configured
+            // Generate and embed uninstaller signature if signing is configured
             byte[]? uninstallerSig = null;
             // The uninstaller signature comes from a signing pass over the file as it stands here,
             // holding config, resources and plugins but not yet the payload. Moving an embed step
@@ -616,18 +613,18 @@ namespace Winstaller.Cli.Services
                 await EmbedUninstallerSignatureIntoExeAsync(installerPath, uninstallerSig);
             }
 
-            // 3. Dynamically package content items and direct-embed payload directly into the EXE on the fly (WPLD format)
+            // Dynamically package content items and direct-embed payload directly into the EXE on the fly (WPLD format)
             await EmbedPayloadDirectlyIntoExeAsync(installerPath);
 
-            // 4. Sign the generated installer executable (if configured)
+            // Sign the generated installer executable (if configured)
             if (_config.Signing != null && _config.Signing.IsConfigured)
             {
                 var finalInfo = new FileInfo(installerPath);
-                // 2,147,483,647 is Int32.MaxValue, and any file of that size or larger is refused
-                // before signing is tried. Example: 2,147,483,648 bytes reports as 2.00 GB.
-                if (finalInfo.Length >= 2147483647L)
+                // Any file of Int32.MaxValue (2,147,483,647) bytes or larger is refused before
+                // signing is tried. Example: 2,147,483,648 bytes reports as 2.00 GB.
+                if (finalInfo.Length >= int.MaxValue)
                 {
-                    double sizeGb = (double)finalInfo.Length / (1024.0 * 1024.0 * 1024.0);
+                    double sizeGb = finalInfo.Length / (1024.0 * 1024.0 * 1024.0);
                     string msg = $"Generated installer executable '{Path.GetFileName(installerPath)}' size is {sizeGb:F2} GB, " +
                                  $"which exceeds the 2.0 GB limit supported by Windows Authenticode digital signatures. " +
                                  "Windows CryptoAPI and PE certificate tables cannot sign executables larger than 2.0 GB.\n" +

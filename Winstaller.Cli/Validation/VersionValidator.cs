@@ -41,7 +41,7 @@ namespace Winstaller.Cli.Validation
 
             foreach (var part in parts)
             {
-                if (!IsDigits(part) || !int.TryParse(part, out int n) || n > 65535)
+                if (!IsDigits(part) || !int.TryParse(part, out int n) || n > ushort.MaxValue)
                 {
                     errors.Add($"{fieldLabel}: '{version}' part '{part}' must be a number from 0 to 65535.");
                 }
