@@ -77,9 +77,9 @@ namespace Winstaller.Base
                         cliLanguage = e.Args[i].Substring("-lang=".Length);
                     }
                     else if (e.Args[i].StartsWith("-min-logs=") &&
-                             Enum.TryParse<LogLevel>(e.Args[i].Substring("-min-logs=".Length), true, out var ml))
+                             Enum.TryParse<LogLevel>(e.Args[i].Substring("-min-logs=".Length), true, out var parsedMinLogs))
                     {
-                        cliMinLogs = ml;
+                        cliMinLogs = parsedMinLogs;
                     }
                 }
 
@@ -92,7 +92,7 @@ namespace Winstaller.Base
 
                 // A pre-session logger used for messages before the config is loaded; the real
                 // FileLogger is created below.
-                ILogger payloadLogger = new InMemoryLogger { MinLogLevel = cliMinLogs };
+                ILogger preSessionLogger = new InMemoryLogger { MinLogLevel = cliMinLogs };
 
                 string? configSource = null;
                 InstallerConfig? config = null;
@@ -100,7 +100,7 @@ namespace Winstaller.Base
                 // 1. Check if we are running a SFX embedded payload
                 if (!string.IsNullOrEmpty(thisExePath))
                 {
-                    configSource = new PayloadExtractor(payloadLogger).ReadEmbeddedConfig(thisExePath);
+                    configSource = new PayloadExtractor(preSessionLogger).ReadEmbeddedConfig(thisExePath);
                 }
 
                 // The embedded payload wins. When present, neither the manifest nor a -config file
@@ -131,9 +131,9 @@ namespace Winstaller.Base
 
                 // 2. Uninstall mode: prefer the install manifest over config.json (it is authoritative,
                 // matches the version actually installed and carries the recorded uninstall steps).
-                if (config == null && isUninstall && File.Exists(Path.Combine(exeDir, "install-manifest.json")))
+                if (config == null && isUninstall && File.Exists(Path.Combine(exeDir, UninstallerService.ManifestFileName)))
                 {
-                    var manifestPath = Path.Combine(exeDir, "install-manifest.json");
+                    var manifestPath = Path.Combine(exeDir, UninstallerService.ManifestFileName);
                     try
                     {
                         var manifest = JsonHelper.Deserialize<InstallManifest>(File.ReadAllText(manifestPath, System.Text.Encoding.UTF8))
@@ -235,8 +235,6 @@ namespace Winstaller.Base
                 }
 
                 // ------------------- SHADOW UPDATER TRAMPOLINE -------------------
-                bool isAutoUpdateInstallTrampoline = e.Args.Contains("-auto-update-install");
-
                 bool isShadow = false;
                 string? shadowDirArg = null;
                 for (int i = 0; i < e.Args.Length; i++)
@@ -254,10 +252,10 @@ namespace Winstaller.Base
 
                 char[] trimChars = new char[] { '\\', '/' };
                 string normTemp = Path.GetTempPath().TrimEnd(trimChars);
-                string? exeDir_normalized = Path.GetDirectoryName(thisExePath)?.TrimEnd(trimChars);
+                string? exeDirNormalized = Path.GetDirectoryName(thisExePath)?.TrimEnd(trimChars);
 
-                bool isRunningFromTemp = !string.IsNullOrEmpty(exeDir_normalized) &&
-                                         exeDir_normalized.StartsWith(normTemp, StringComparison.OrdinalIgnoreCase);
+                bool isRunningFromTemp = !string.IsNullOrEmpty(exeDirNormalized) &&
+                                         exeDirNormalized.StartsWith(normTemp, StringComparison.OrdinalIgnoreCase);
 
                 // This branch is checked first, so a shadow copy, which still detects AutoUpdater
                 // mode, only records its cleanup folder and carries on in place. Without an
@@ -268,7 +266,7 @@ namespace Winstaller.Base
                     // I am the shadow updater. Set cleanup directory via CLI or default to ProductCode
                     _shadowUpdaterDir = !string.IsNullOrEmpty(shadowDirArg) ? shadowDirArg : Path.Combine(Path.GetTempPath(), "winstaller", "updater", NameNormalizer.Normalize(config.ProductCode));
                 }
-                else if (detectedMode == AppMode.AutoUpdater && !isAutoUpdateInstallTrampoline && !isRunningFromTemp && !string.IsNullOrEmpty(thisExePath))
+                else if (detectedMode == AppMode.AutoUpdater && !isAutoUpdateInstall && !isRunningFromTemp && !string.IsNullOrEmpty(thisExePath))
                 {
                     // Perform shadow trampoline: copy to unique temp location and launch shadow copy
                     try
@@ -277,7 +275,7 @@ namespace Winstaller.Base
                         var tempUpdaterDir = Path.Combine(Path.GetTempPath(), "winstaller", "updater", NameNormalizer.Normalize(config.ProductCode) + "_" + uniqueTempDir);
                         Directory.CreateDirectory(tempUpdaterDir);
 
-                        string tempExePath = Path.Combine(tempUpdaterDir, "updater.exe");
+                        string tempExePath = Path.Combine(tempUpdaterDir, UninstallerService.UpdaterFileName);
                         File.Copy(thisExePath, tempExePath, true);
 
                         var newArgs = e.Args.ToList();
@@ -307,7 +305,7 @@ namespace Winstaller.Base
                     catch (Exception ex)
                     {
                         // Fallback to running in-place; log warning
-                        payloadLogger.Warning($"Failed to trampoline updater to temp: {ex.Message}. Continuing in-place.");
+                        preSessionLogger.Warning($"Failed to trampoline updater to temp: {ex.Message}. Continuing in-place.");
                     }
                 }
                 // -----------------------------------------------------------------
@@ -320,7 +318,7 @@ namespace Winstaller.Base
 
                 // Create the real logger (extraction work below uses it too), then replay any
                 // pre-session messages.
-                bool isElevateStep = e.Args.Any(arg => arg.StartsWith("-elevate-step=")) || isAutoUpdateInstallTrampoline;
+                bool isElevateStep = e.Args.Any(arg => arg.StartsWith("-elevate-step=")) || isAutoUpdateInstall;
 
                 // isElevateStep also covers -auto-update-install. Such runs skip the desktop check
                 // and the single-instance guard, and extract plugins into a per-run folder.
@@ -328,7 +326,7 @@ namespace Winstaller.Base
                 ILogger logger = new FileLogger(normalizedLogIdentifier, cliMinLogs, isElevateStep);
                 // Always true here. This replays messages logged before the config was known, such
                 // as a failed trampoline warning, into the file log.
-                if (payloadLogger is InMemoryLogger buffered)
+                if (preSessionLogger is InMemoryLogger buffered)
                 {
                     buffered.Replay(logger);
                 }
@@ -580,9 +578,9 @@ namespace Winstaller.Base
                 };
                 // Elevation is allowed only when showUi is true, meaning not -silent and a
                 // reachable desktop.
-                context.Data["Elevation.Allow"] = showUi ? "true" : "false";
+                context.Data[ContextDataKeys.ElevationAllow] = showUi ? "true" : "false";
                 // %appname% resolution source: Dir template when configured, else config.Name.
-                context.Data["Config.Installation.Dir"] = (config.Installation != null && !string.IsNullOrEmpty(config.Installation.Dir))
+                context.Data[ContextDataKeys.InstallationDir] = (config.Installation != null && !string.IsNullOrEmpty(config.Installation.Dir))
                     ? config.Installation.Dir!
                     : "%appname%";
 
@@ -642,7 +640,7 @@ namespace Winstaller.Base
                     context.Data[ContextDataKeys.InstallationType] = recorded.InstallationType;
                 }
 
-                // Create WPF headless handlers
+                // Create the WPF view and dialog service
                 var installerView = new Winstaller.Base.Services.View(showUi);
                 var dialogService = new Winstaller.Base.Services.WpfDialogService();
 
@@ -676,7 +674,7 @@ namespace Winstaller.Base
                     return null;
                 };
 
-                // Resolve steps from config instead of hardcoding.
+                // Resolve steps from config.
                 var stepLoader = new StepLoader(logger, pluginFinder);
                 var stepsList = stepLoader.BuildPipeline(config, context, isUninstall);
 

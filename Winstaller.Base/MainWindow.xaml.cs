@@ -138,31 +138,31 @@ namespace Winstaller.Base
                     return;
                 }
 
-                var tpl = LocalizationManager.GetString("App_WindowTitle_Updater");
+                var updaterTemplate = LocalizationManager.GetString("App_WindowTitle_Updater");
                 // A lookup that returns its own key counts as a missing translation.
-                if (string.IsNullOrEmpty(tpl) || tpl == "App_WindowTitle_Updater")
+                if (string.IsNullOrEmpty(updaterTemplate) || updaterTemplate == "App_WindowTitle_Updater")
                 {
-                    tpl = LocalizationManager.GetString("Updater_Title") ?? "Software Update";
+                    updaterTemplate = LocalizationManager.GetString("Updater_Title") ?? "Software Update";
                 }
                 try
                 {
-                    Title = string.Format(tpl, AppName);
+                    Title = string.Format(updaterTemplate, AppName);
                 }
                 catch
                 {
-                    Title = tpl;
+                    Title = updaterTemplate;
                 }
                 return;
             }
 
-            string fallbackTemplate = LocalizationManager.GetString(App.IsUninstallMode ? "App_WindowTitle_Uninstall" : "App_WindowTitle_Install");
+            string titleTemplate = LocalizationManager.GetString(App.IsUninstallMode ? "App_WindowTitle_Uninstall" : "App_WindowTitle_Install");
             try
             {
-                Title = string.Format(fallbackTemplate, AppName);
+                Title = string.Format(titleTemplate, AppName);
             }
             catch
             {
-                Title = fallbackTemplate;
+                Title = titleTemplate;
             }
         }
 
@@ -222,9 +222,9 @@ namespace Winstaller.Base
             if (view == null) return null;
 
             // 1. Attempt public property or field match if view is StepViewBase
-            if (view is Winstaller.Sdk.StepViewBase sb && sb.Step != null)
+            if (view is Winstaller.Sdk.StepViewBase viewBase && viewBase.Step != null)
             {
-                return sb.Step;
+                return viewBase.Step;
             }
 
             // 2. Attempt reflection on _step or step field/property
@@ -248,10 +248,7 @@ namespace Winstaller.Base
 
             // 3. Fallback: match by stepping name convention
             string stepName = view.GetType().Name.Replace("View", "");
-            var match = App.StepsList.FirstOrDefault(s => s.GetType().Name == stepName);
-            if (match != null) return match;
-
-            return null;
+            return App.StepsList.FirstOrDefault(s => s.GetType().Name == stepName);
         }
 
         public void SetStepView(IStepView view)

@@ -68,7 +68,7 @@ namespace Winstaller.Base.Steps
                     (isCritical) =>
                     {
                         // While this is true, MainWindow refuses to close.
-                        Dispatcher.BeginInvoke(new Func<bool>(() => IsPerformingCriticalWork = isCritical));
+                        Dispatcher.BeginInvoke(new Action(() => IsPerformingCriticalWork = isCritical));
                     }
                 );
             });

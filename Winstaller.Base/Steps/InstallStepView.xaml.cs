@@ -121,7 +121,7 @@ namespace Winstaller.Base.Steps
                          {
                              string msg = GetFriendlyErrorMessage(ex);
                              
-                             string title = _step.Context.IsUpdate ? LocalizationManager.GetString("InstallStep_InstallingTitle") : LocalizationManager.GetString("InstallStep_InstallingTitle");
+                             string title = LocalizationManager.GetString("InstallStep_InstallingTitle");
                              
                               // Ask the user whether to retry
                               var dialogService = _step.Context.GetService<IDialogService>();

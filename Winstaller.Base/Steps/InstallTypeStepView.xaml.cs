@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Winstaller.Core;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Context;
 using Winstaller.Core.Interfaces;
 using Winstaller.Core.Services;
 using Winstaller.Core.Steps;
@@ -20,12 +21,12 @@ using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace Winstaller.Base.Steps
 {
+    /// <summary>
+    /// One wizard page for the install type. Choosing per-user or machine-wide picks the
+    /// default root; a custom path overrides that root until a radio button is chosen again.
+    /// </summary>
     public partial class InstallTypeStepView : StepViewBase
     {
-        /// <summary>
-        /// One wizard page for the install type. Choosing per-user or machine-wide picks the
-        /// default root; a custom path overrides that root until a radio button is chosen again.
-        /// </summary>
         private readonly InstallTypeStep _step;
         private string _customPath;
         private bool _isInternalPathUpdate;
@@ -43,7 +44,7 @@ namespace Winstaller.Base.Steps
 
         private void InstallTypeStepView_Loaded(object sender, RoutedEventArgs e)
         {
-            // Configure navigation buttons as per design specification
+            // Configure navigation buttons
             this.IsBackVisible = true;
             this.IsBackEnabled = true;
             this.IsNextVisible = true;
@@ -131,16 +132,16 @@ namespace Winstaller.Base.Steps
                 // Saved values are the lower-case "true"/"false" written by
                 // SaveSelectionToContext. When none is saved, the config default is used, then
                 // true.
-                if (_step.Context.Data.TryGetValue("Shortcut.Desktop", out var savedDesktop) && bool.TryParse(savedDesktop, out bool cb))
-                    DesktopShortcutCheckBox.IsChecked = cb;
+                if (_step.Context.Data.TryGetValue(ContextDataKeys.ShortcutDesktop, out var savedDesktop) && bool.TryParse(savedDesktop, out bool desktopChecked))
+                    DesktopShortcutCheckBox.IsChecked = desktopChecked;
                 else
                     DesktopShortcutCheckBox.IsChecked = config?.Shortcut?.Desktop?.Default ?? true;
             }
 
             if (showStartMenu)
             {
-                if (_step.Context.Data.TryGetValue("Shortcut.StartMenu", out var savedStartMenu) && bool.TryParse(savedStartMenu, out bool cs))
-                    StartMenuShortcutCheckBox.IsChecked = cs;
+                if (_step.Context.Data.TryGetValue(ContextDataKeys.ShortcutStartMenu, out var savedStartMenu) && bool.TryParse(savedStartMenu, out bool startMenuChecked))
+                    StartMenuShortcutCheckBox.IsChecked = startMenuChecked;
                 else
                     StartMenuShortcutCheckBox.IsChecked = config?.Shortcut?.Menu?.Default ?? true;
             }
@@ -151,7 +152,7 @@ namespace Winstaller.Base.Steps
 
             // An empty configured dir is treated as absent. Path.Combine then gives
             // "%localappdata%\%appname%", which the resolver fills from AppName.
-            var dir = _step.Context.Data.TryGetValue("Config.Installation.Dir", out var d) && !string.IsNullOrEmpty(d) ? d : "%appname%";
+            var dir = _step.Context.Data.TryGetValue(ContextDataKeys.InstallationDir, out var configuredDir) && !string.IsNullOrEmpty(configuredDir) ? configuredDir : "%appname%";
 
             string localPath = resolver.Resolve(Path.Combine("%localappdata%", dir));
             string systemPath = resolver.Resolve(Path.Combine("%programfiles%", dir));
@@ -272,7 +273,7 @@ namespace Winstaller.Base.Steps
                         var resolver = new PathVariableResolver();
                         resolver.SetVariable("appname", _step.Context.AppName);
 
-                        var dir = _step.Context.Data.TryGetValue("Config.Installation.Dir", out var d) && !string.IsNullOrEmpty(d) ? d : "%appname%";
+                        var dir = _step.Context.Data.TryGetValue(ContextDataKeys.InstallationDir, out var configuredDir) && !string.IsNullOrEmpty(configuredDir) ? configuredDir : "%appname%";
 
                         // The suffix is normalised to backslashes and trimmed, so "/Acme/" and
                         // "Acme" compare equal.
@@ -351,7 +352,7 @@ namespace Winstaller.Base.Steps
                     // the program files root.
                     string rootEnvVar = (LocalRadioButton.IsChecked == true) ? "%localappdata%" : "%programfiles%";
 
-                    var dir = _step.Context.Data.TryGetValue("Config.Installation.Dir", out var d) && !string.IsNullOrEmpty(d) ? d : "%appname%";
+                    var dir = _step.Context.Data.TryGetValue(ContextDataKeys.InstallationDir, out var configuredDir) && !string.IsNullOrEmpty(configuredDir) ? configuredDir : "%appname%";
                     string rawPath = System.IO.Path.Combine(rootEnvVar, dir);
                     string resolvedPath = resolver.Resolve(rawPath);
 
@@ -545,11 +546,11 @@ namespace Winstaller.Base.Steps
         private void SaveSelectionToContext()
         {
             _step.Context.InstallationPath = PathTextBox.Text;
-            _step.Context.Data["Installation.Type"] = LocalRadioButton.IsChecked == true ? "local" : "system";
+            _step.Context.Data[ContextDataKeys.InstallationType] = LocalRadioButton.IsChecked == true ? "local" : "system";
             if (DesktopShortcutCheckBox.Visibility == Visibility.Visible)
-                _step.Context.Data["Shortcut.Desktop"] = (DesktopShortcutCheckBox.IsChecked == true).ToString().ToLowerInvariant();
+                _step.Context.Data[ContextDataKeys.ShortcutDesktop] = (DesktopShortcutCheckBox.IsChecked == true).ToString().ToLowerInvariant();
             if (StartMenuShortcutCheckBox.Visibility == Visibility.Visible)
-                _step.Context.Data["Shortcut.StartMenu"] = (StartMenuShortcutCheckBox.IsChecked == true).ToString().ToLowerInvariant();
+                _step.Context.Data[ContextDataKeys.ShortcutStartMenu] = (StartMenuShortcutCheckBox.IsChecked == true).ToString().ToLowerInvariant();
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Winstaller.Base.Views;
 using Winstaller.Core.Configuration;
 using Winstaller.Core.Context;
 using Winstaller.Core.Services;

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Text;
 using Winstaller.Base.Services;
-using Winstaller.Base.Views;
 using Winstaller.Core.Configuration;
 using Winstaller.Core.Context;
 using Winstaller.Core.Services;
@@ -58,16 +57,16 @@ public partial class UninstallStepView : StepViewBase
         if (_step.Config != null)
         {
             // Four spellings are accepted, checked in this order, and the first key found wins.
-            if (_step.Config.Properties.TryGetValue("showdetails", out var knDetails) ||
-                _step.Config.Properties.TryGetValue("showDetails", out knDetails) ||
-                _step.Config.Properties.TryGetValue("showlogs", out knDetails) ||
-                _step.Config.Properties.TryGetValue("showLogs", out knDetails))
+            if (_step.Config.Properties.TryGetValue("showdetails", out var detailsValue) ||
+                _step.Config.Properties.TryGetValue("showDetails", out detailsValue) ||
+                _step.Config.Properties.TryGetValue("showlogs", out detailsValue) ||
+                _step.Config.Properties.TryGetValue("showLogs", out detailsValue))
             {
                 // A bool is used as is. A string goes through bool.TryParse, so "true" and "False"
                 // both work. Anything else leaves the log hidden.
-                if (knDetails is bool b)
+                if (detailsValue is bool b)
                     showDetails = b;
-                else if (bool.TryParse(knDetails?.ToString(), out bool parsed))
+                else if (bool.TryParse(detailsValue?.ToString(), out bool parsed))
                     showDetails = parsed;
             }
         }

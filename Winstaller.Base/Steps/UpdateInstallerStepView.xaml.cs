@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Winstaller.Base.Views;
 using Winstaller.Core.Context;
 using Winstaller.Core.Services;
 using Winstaller.Core.Steps;
