@@ -118,7 +118,7 @@ namespace Winstaller.Base.ConsoleApp
             {
             }
 
-            // Then try in the Winstaller.Base assembly (where ConsoleView lives)
+            // Then try in this assembly (where ConsoleView lives)
             try
             {
                 var viewType = typeof(ConsoleView).Assembly.GetTypes()

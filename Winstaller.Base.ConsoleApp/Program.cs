@@ -78,9 +78,9 @@ namespace Winstaller.Base.ConsoleApp
                     cliLanguage = args[i].Substring("-lang=".Length);
                 }
                 else if (args[i].StartsWith("-min-logs=") &&
-                         Enum.TryParse<LogLevel>(args[i].Substring("-min-logs=".Length), true, out var ml))
+                         Enum.TryParse<LogLevel>(args[i].Substring("-min-logs=".Length), true, out var parsedMinLogs))
                 {
-                    cliMinLogs = ml;
+                    cliMinLogs = parsedMinLogs;
                 }
             }
 
@@ -91,7 +91,7 @@ namespace Winstaller.Base.ConsoleApp
             string thisExePath = Assembly.GetEntryAssembly()?.Location ?? string.Empty;
             string exeDir = Path.GetDirectoryName(thisExePath) ?? AppDomain.CurrentDomain.BaseDirectory;
 
-            ILogger payloadLogger = new InMemoryLogger { MinLogLevel = cliMinLogs };
+            ILogger preSessionLogger = new InMemoryLogger { MinLogLevel = cliMinLogs };
 
             string? configSource = null;
             InstallerConfig? config = null;
@@ -99,7 +99,7 @@ namespace Winstaller.Base.ConsoleApp
             // 1. The embedded config wins.
             if (!string.IsNullOrEmpty(thisExePath))
             {
-                configSource = new PayloadExtractor(payloadLogger).ReadEmbeddedConfig(thisExePath);
+                configSource = new PayloadExtractor(preSessionLogger).ReadEmbeddedConfig(thisExePath);
             }
 
             if (!string.IsNullOrEmpty(configSource))
@@ -117,7 +117,7 @@ namespace Winstaller.Base.ConsoleApp
             }
 
             // 2. Uninstall mode: the install manifest beside the exe.
-            var manifestPath = Path.Combine(exeDir, "install-manifest.json");
+            var manifestPath = Path.Combine(exeDir, UninstallerService.ManifestFileName);
             if (config == null && isUninstall && File.Exists(manifestPath))
             {
                 try
@@ -188,7 +188,7 @@ namespace Winstaller.Base.ConsoleApp
             bool isElevateStep = args.Any(arg => arg.StartsWith("-elevate-step=")) || isAutoUpdateInstall;
 
             ILogger logger = new FileLogger(NameNormalizer.Normalize(config.Name), cliMinLogs, isElevateStep);
-            if (payloadLogger is InMemoryLogger buffered)
+            if (preSessionLogger is InMemoryLogger buffered)
             {
                 buffered.Replay(logger);
             }
@@ -318,7 +318,6 @@ namespace Winstaller.Base.ConsoleApp
             }
 
             _resourceProvider = new ResourceProvider(embeddedResourcesBytes);
-            var resourceProvider = _resourceProvider;
 
             var context = new InstallerContext
             {
@@ -334,8 +333,8 @@ namespace Winstaller.Base.ConsoleApp
                 RegisterInRegistry = config.Register
             };
             // The window installer allows elevation only when it shows UI; a console never does.
-            context.Data["Elevation.Allow"] = "false";
-            context.Data["Config.Installation.Dir"] = (config.Installation != null && !string.IsNullOrEmpty(config.Installation.Dir))
+            context.Data[ContextDataKeys.ElevationAllow] = "false";
+            context.Data[ContextDataKeys.InstallationDir] = (config.Installation != null && !string.IsNullOrEmpty(config.Installation.Dir))
                 ? config.Installation.Dir!
                 : "%appname%";
 
@@ -405,7 +404,7 @@ namespace Winstaller.Base.ConsoleApp
                 if (type == typeof(IDialogService)) return dialogService;
                 if (type == typeof(IView)) return installerView;
                 if (type == typeof(PluginFinder)) return pluginFinder;
-                if (type == typeof(IResourceProvider)) return resourceProvider;
+                if (type == typeof(IResourceProvider)) return _resourceProvider;
                 if (type == typeof(IInstallStep)) return installStepService;
                 if (type == typeof(IUninstallStep)) return uninstallStepService;
                 if (type == typeof(ILicenseStep)) return licenseStepService;

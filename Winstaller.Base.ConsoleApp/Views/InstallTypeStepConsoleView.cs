@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Winstaller.Core.Configuration;
+using Winstaller.Core.Context;
 using Winstaller.Core.Interfaces;
 using Winstaller.Core.Services;
 using Winstaller.Core.Steps;
@@ -44,11 +45,11 @@ namespace Winstaller.Base.ConsoleApp
                 resolver.SetVariable("appname", ctx.AppName);
             }
 
-            var dir = ctx.Data.TryGetValue("Config.Installation.Dir", out var d) && !string.IsNullOrEmpty(d) ? d : "%appname%";
+            var dir = ctx.Data.TryGetValue(ContextDataKeys.InstallationDir, out var configuredDir) && !string.IsNullOrEmpty(configuredDir) ? configuredDir : "%appname%";
             string localPath = resolver.Resolve(Path.Combine("%localappdata%", dir));
             string systemPath = resolver.Resolve(Path.Combine("%programfiles%", dir));
 
-            int defaultType = ctx.Data.TryGetValue("Installation.Type", out var savedType)
+            int defaultType = ctx.Data.TryGetValue(ContextDataKeys.InstallationType, out var savedType)
                 ? (savedType == "system" ? 2 : 1)
                 : (string.Equals(config?.Installation?.Type, "system", StringComparison.OrdinalIgnoreCase) ? 2 : 1);
 
@@ -76,8 +77,8 @@ namespace Winstaller.Base.ConsoleApp
                     context.WriteLine(LocalizationManager.GetString("InstallTypeStep_DefaultLocationInfo", path));
                 }
 
-                bool desktop = DefaultShortcut(ctx, "Shortcut.Desktop", config?.Shortcut?.Desktop);
-                bool startMenu = DefaultShortcut(ctx, "Shortcut.StartMenu", config?.Shortcut?.Menu);
+                bool desktop = DefaultShortcut(ctx, ContextDataKeys.ShortcutDesktop, config?.Shortcut?.Desktop);
+                bool startMenu = DefaultShortcut(ctx, ContextDataKeys.ShortcutStartMenu, config?.Shortcut?.Menu);
                 if (!silent && showDesktop)
                 {
                     desktop = context.PromptYesNo(LocalizationManager.GetString("InstallTypeStep_DesktopShortcut"), desktop);
@@ -107,11 +108,11 @@ namespace Winstaller.Base.ConsoleApp
                 }
 
                 ctx.InstallationPath = path;
-                ctx.Data["Installation.Type"] = type == 1 ? "local" : "system";
+                ctx.Data[ContextDataKeys.InstallationType] = type == 1 ? "local" : "system";
                 if (showDesktop)
-                    ctx.Data["Shortcut.Desktop"] = desktop.ToString().ToLowerInvariant();
+                    ctx.Data[ContextDataKeys.ShortcutDesktop] = desktop.ToString().ToLowerInvariant();
                 if (showStartMenu)
-                    ctx.Data["Shortcut.StartMenu"] = startMenu.ToString().ToLowerInvariant();
+                    ctx.Data[ContextDataKeys.ShortcutStartMenu] = startMenu.ToString().ToLowerInvariant();
                 step.RaiseNext();
                 return Task.CompletedTask;
             }
