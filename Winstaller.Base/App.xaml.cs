@@ -131,9 +131,9 @@ namespace Winstaller.Base
 
                 // 2. Uninstall mode: prefer the install manifest over config.json (it is authoritative,
                 // matches the version actually installed and carries the recorded uninstall steps).
-                if (config == null && isUninstall && File.Exists(Path.Combine(exeDir, UninstallerService.ManifestFileName)))
+                var manifestPath = Path.Combine(exeDir, UninstallerService.ManifestFileName);
+                if (config == null && isUninstall && File.Exists(manifestPath))
                 {
-                    var manifestPath = Path.Combine(exeDir, UninstallerService.ManifestFileName);
                     try
                     {
                         var manifest = JsonHelper.Deserialize<InstallManifest>(File.ReadAllText(manifestPath, System.Text.Encoding.UTF8))
